@@ -145,7 +145,7 @@ namespace Plugin.App.EventsHandlers
 
                 // Also covers a null result from CreateGuest and a registration that did not
                 // succeed.
-                if (userData is null || userData.Status != Clients.SailPlay.Base.BaseSailPlayResponceContent.ResponceStatus.Success)
+                if (userData is null || userData.Status != ResponceStatus.Success)
                 {
                     _operationService.AddErrorMessage("Не удалось получить информацию о госте.");
                     return false;

@@ -18,7 +18,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using YandexPay.Sdk.Interfaces;
 
 namespace Plugin.App.EventsHandlers

@@ -2,7 +2,6 @@ using Clients.Certificates.Models;
 using Clients.SailPlay.Models;
 using Clients.Toppen.Models;
 using Newtonsoft.Json;
-using Resto.Front.Api.Data.Agents;
 using System;
 using System.Collections.Generic;
 using Resto.Front.Api;

@@ -5,7 +5,6 @@ using Plugin.App.Models.Configs;
 using Plugin.App.Services.SailPlay;
 using Plugin.Sdk.Interfaces;
 using FluentValidation.Results;
-using Plugin.App.Validators;
 
 namespace Plugin.App.Models.SailPlay
 {

@@ -96,7 +96,7 @@ namespace Plugin.App.Services.IikoWaiter
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
             }
 
-            _orderUserService.AddUser(order, userData, type, _operationService);
+            _orderUserService.AddUser(order, userData, type, _operationService, false);
 
             return new CheckinResponse();
         }

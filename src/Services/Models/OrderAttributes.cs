@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-namespace Plugin.App.Services.Models;
+namespace Plugin.App.Services.SailPlay;
 
 /// <summary>
 /// Serialized with Newtonsoft.Json. Members marked NullValueHandling.Ignore are left out when null;

@@ -12,7 +12,6 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Serilog;
 
 namespace Plugin.App.Services.SailPlay

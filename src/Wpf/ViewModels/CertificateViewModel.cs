@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Plugin.App.Interfaces;
-using Plugin.App.Util;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Interfaces;
@@ -17,6 +16,7 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.ViewModels;
 

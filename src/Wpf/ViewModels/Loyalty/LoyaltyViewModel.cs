@@ -660,7 +660,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 {
                     try
                     {
-                        if (_order.Status == OrderStatus.Bill) _orderDiscountService.UpdateDiscount(_order, _loyaltySailPlayService.GetCalc(_order)?.Cart);
+                        if (_order.Status == OrderStatus.Bill) _orderDiscountService.UpdateDiscount(_order, _loyaltySailPlayService.GetCalc(_order)?.Cart, _operationService);
                     }
                     catch (Exception e)
                     {
@@ -902,7 +902,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 // the order.
                 var promocodeStatus = _promocodeService.CheckPromocode(EnteredPromocode, Phone);
 
-                if (promocodeStatus == PromocodeStatus.Available)
+                if (promocodeStatus == PromocodeStatus.Ok)
                 {
                     // The promo code is written to an order freshly fetched by id rather than to
                     // the cached _order.

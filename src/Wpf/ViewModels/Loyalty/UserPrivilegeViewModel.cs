@@ -7,7 +7,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.SailPlay;
-using Plugin.App.Wpf.Helpers;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

@@ -1,0 +1,21 @@
+// Stand-in for the SailPlay API client (outside code): answer of a purchase request.
+using Clients.SailPlay.Base;
+using Clients.SailPlay.Models;
+using Newtonsoft.Json;
+
+namespace Clients.SailPlay.ResponceContent
+{
+    /// <summary>
+    /// Ответ на создание, изменение, подтверждение или запрос покупки.
+    /// </summary>
+    public class PurchaseResponceContent : BaseSailPlayResponceContent
+    {
+        /// <summary>Покупка; null при ошибке.</summary>
+        [JsonProperty("purchase", NullValueHandling = NullValueHandling.Ignore)]
+        public PurchaseInfo Purchase { get; set; }
+
+        /// <summary>Корзина покупки; null при ошибке.</summary>
+        [JsonProperty("cart", NullValueHandling = NullValueHandling.Ignore)]
+        public CartData Cart { get; set; }
+    }
+}
