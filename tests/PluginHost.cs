@@ -6,6 +6,10 @@ using Newtonsoft.Json.Linq;
 using Plugin.Sdk.Hosting;
 using Resto.Front.Host;
 using Serilog;
+using Xunit;
+
+// The stand-in services and PluginContext are static: one plugin at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Plugin.Tests
 {

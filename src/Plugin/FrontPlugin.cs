@@ -48,8 +48,8 @@ namespace Plugin
             builder.RegisterType<ComScannerService>().As<IComScannerService>().SingleInstance();
             builder.RegisterType<SoundService>().As<ISoundService>().SingleInstance();
 
-            builder.RegisterType<ToppenCheckinService>().As<IToppenCheckinService>().SingleInstance();
-            builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance();
+            builder.RegisterType<ToppenCheckinService>().As<IToppenCheckinService>().SingleInstance().AutoActivate();
+            builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance().AutoActivate();
 
             builder.RegisterType<OrderSplitService>().As<IOrderSplitService>().SingleInstance();
             builder.RegisterType<GuestScreenContextService>().As<IGuestScreenContextService>().SingleInstance();

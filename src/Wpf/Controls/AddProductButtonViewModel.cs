@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reactive;
 using Plugin.App.Models.SailPlay;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using Serilog;
 
 namespace Plugin.App.Wpf.Controls
@@ -14,6 +13,7 @@ namespace Plugin.App.Wpf.Controls
     public class AddProductButtonViewModel : ReactiveObject
     {
         private readonly ILogger _logger;
+        private AddProductItem _product;
 
         public AddProductButtonViewModel(AddProductButton view, ILogger logger)
         {
@@ -27,8 +27,11 @@ namespace Plugin.App.Wpf.Controls
 
         public AddProductButton View { get; }
 
-        [Reactive]
-        public AddProductItem Product { get; set; }
+        public AddProductItem Product
+        {
+            get => _product;
+            set => this.RaiseAndSetIfChanged(ref _product, value);
+        }
 
         public ReactiveCommand<Unit, Unit> AddProductCommand { get; }
 

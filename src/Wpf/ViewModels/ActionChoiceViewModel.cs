@@ -14,7 +14,6 @@ using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
@@ -40,6 +39,9 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
     private readonly IViewManager _viewManager;
     private readonly IOrder _order;
     private readonly CompositeDisposable _disposables = new();
+    private string _enteredValue;
+    private string _statusText;
+    private StatusPanelState _state;
 
     public ActionChoiceViewModel(
         ILogger logger,
@@ -89,14 +91,23 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
 
     public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
-    [Reactive]
-    public string EnteredValue { get; set; }
+    public string EnteredValue
+    {
+        get => _enteredValue;
+        set => this.RaiseAndSetIfChanged(ref _enteredValue, value);
+    }
 
-    [Reactive]
-    public string StatusText { get; set; }
+    public string StatusText
+    {
+        get => _statusText;
+        set => this.RaiseAndSetIfChanged(ref _statusText, value);
+    }
 
-    [Reactive]
-    public StatusPanelState State { get; set; }
+    public StatusPanelState State
+    {
+        get => _state;
+        set => this.RaiseAndSetIfChanged(ref _state, value);
+    }
 
     public ReactiveCommand<Unit, bool> FindGuestCommand { get; }
 

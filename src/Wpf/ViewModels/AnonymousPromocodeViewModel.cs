@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Plugin.App.Enums;
@@ -8,7 +9,6 @@ using Plugin.App.Models;
 using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
@@ -19,7 +19,7 @@ namespace Plugin.App.Wpf.ViewModels;
 /// <summary>
 /// Экран промокода заказа без гостя: показывает применённый промокод и позволяет применить другой
 /// </summary>
-public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel
+public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, IActivatableViewModel
 {
     private readonly ILogger _logger;
     private readonly IOrderPromocodeService _promocodeService;
@@ -28,6 +28,9 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel
     private readonly IViewManager _viewManager;
     private readonly IOrder _order;
     private readonly WindowOptions _windowOptions;
+    private string _enteredPromocode;
+    private string _promoCodeStatusText;
+    private StatusPanelState _promocodeState;
 
     public AnonymousPromocodeViewModel(
         ILogger logger,
@@ -56,22 +59,36 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel
 
         LoadCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
         ApplyPromocodeCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
+
+        // Промокод заказа загружается при каждом показе экрана.
+        this.WhenActivated(disposables => LoadCommand.Execute().Subscribe().DisposeWith(disposables));
     }
 
     public string UrlPathSegment => "AnonymousPromocodeView";
 
     public IScreen HostScreen { get; }
 
+    public ViewModelActivator Activator { get; } = new();
+
     public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
-    [Reactive]
-    public string EnteredPromocode { get; set; }
+    public string EnteredPromocode
+    {
+        get => _enteredPromocode;
+        set => this.RaiseAndSetIfChanged(ref _enteredPromocode, value);
+    }
 
-    [Reactive]
-    public string PromoCodeStatusText { get; set; }
+    public string PromoCodeStatusText
+    {
+        get => _promoCodeStatusText;
+        set => this.RaiseAndSetIfChanged(ref _promoCodeStatusText, value);
+    }
 
-    [Reactive]
-    public StatusPanelState PromocodeState { get; set; }
+    public StatusPanelState PromocodeState
+    {
+        get => _promocodeState;
+        set => this.RaiseAndSetIfChanged(ref _promocodeState, value);
+    }
 
     public ReactiveCommand<Unit, Unit> LoadCommand { get; }
 

@@ -47,6 +47,9 @@ namespace Resto.Front.Api
         void PayOrder(IOrder order, bool printCheque, ICredentials credentials);
 
         /// <summary>Payment types of the front.</summary>
+        /// <summary>The discount types of the front.</summary>
+        IReadOnlyList<IDiscountType> GetDiscountTypes();
+
         IReadOnlyList<IPaymentType> GetPaymentTypes();
 
         /// <summary>System key of the payment system the type belongs to.</summary>

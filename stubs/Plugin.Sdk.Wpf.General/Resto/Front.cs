@@ -209,6 +209,8 @@ namespace Resto.Front.Host
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
 
+        public IReadOnlyList<IDiscountType> GetDiscountTypes() => DiscountTypes;
+
         public string GetPaymentSystemKey(IPaymentType paymentType) =>
             PaymentTypes.FirstOrDefault(t => t.Id == paymentType?.Id)?.SystemKey ?? string.Empty;
 
@@ -431,6 +433,7 @@ namespace Resto.Front.Host
                     Discount = _front.DiscountTypes.FirstOrDefault(t => t.Id == discountType.Id) ?? new DiscountType { Id = discountType.Id, Name = discountType.Name },
                     SumByItem = sumByOrderItemId.ToDictionary(p => p.Key, p => p.Value)
                 });
+                o.SpreadDiscounts();
                 return o;
             });
 
@@ -439,6 +442,7 @@ namespace Resto.Front.Host
             {
                 var o = _front.Resolve(order);
                 o.Discounts.RemoveAll(d => d.Discount.DiscountType.Id == discountType.Id);
+                o.SpreadDiscounts();
                 return o;
             });
 

@@ -96,43 +96,54 @@ namespace Resto.Front.Host
     }
 
     /// <summary>A modifier of an item.</summary>
-    public class ModifierItem : IOrderModifierItem
+    public class ModifierItem : IOrderModifierItem, IDiscounted
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public IProduct Product { get; set; }
         public decimal Amount { get; set; } = 1;
-        public decimal ResultSum => Product.Price * Amount;
+        public decimal DiscountSum { get; set; }
+        public decimal ResultSum => Product.Price * Amount - DiscountSum;
+    }
+
+    /// <summary>An order item that takes a share of the order's discounts.</summary>
+    internal interface IDiscounted
+    {
+        Guid Id { get; }
+        decimal DiscountSum { get; set; }
     }
 
     /// <summary>A product item.</summary>
-    public class ProductItem : IOrderProductItem
+    public class ProductItem : IOrderProductItem, IDiscounted
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public IProduct Product { get; set; }
         public decimal Amount { get; set; } = 1;
-        public decimal ResultSum => Product.Price * Amount;
+        public decimal DiscountSum { get; set; }
+        public decimal ResultSum => Product.Price * Amount - DiscountSum;
         public List<ModifierItem> Modifiers { get; } = new();
         public IReadOnlyList<IOrderModifierItem> AssignedModifiers => Modifiers;
     }
 
     /// <summary>A service item.</summary>
-    public class ServiceItem : IOrderServiceItem
+    public class ServiceItem : IOrderServiceItem, IDiscounted
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public IProduct Service { get; set; }
-        public decimal ResultSum => Service.Price;
+        public decimal DiscountSum { get; set; }
+        public decimal ResultSum => Service.Price - DiscountSum;
     }
 
     /// <summary>A component of a compound item.</summary>
-    public class CompoundComponent : IOrderCompoundItemComponent
+    public class CompoundComponent : IOrderCompoundItemComponent, IDiscounted
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public IProduct Product { get; set; }
         /// <summary>Share of the compound amount this component takes.</summary>
         public decimal Amount { get; set; }
-        public decimal ResultSum => Product.Price * Amount;
+        public decimal DiscountSum { get; set; }
+        public decimal ResultSum => Product.Price * Amount - DiscountSum;
         public List<ModifierItem> ModifierItems { get; } = new();
         public IReadOnlyList<IOrderModifierItem> Modifiers => ModifierItems;
     }
@@ -196,11 +207,27 @@ namespace Resto.Front.Host
         public string OriginName { get; set; }
         public Guid LastChangedTerminalId { get; set; }
 
-        /// <summary>Sum of the items that are not deleted, with their modifiers.</summary>
-        public decimal FullSum => ItemList.Where(i => !i.Deleted).Sum(ItemSum);
+        /// <summary>Sum of the items that are not deleted, with their modifiers, before discounts.</summary>
+        public decimal FullSum => ResultSum + Discounts.Sum(d => d.DiscountSum);
 
         /// <summary>Items less discounts.</summary>
-        public decimal ResultSum => FullSum - Discounts.Sum(d => d.DiscountSum);
+        public decimal ResultSum => ItemList.Where(i => !i.Deleted).Sum(ItemSum);
+
+        /// <summary>Gives each item its share of the applied discounts.</summary>
+        internal void SpreadDiscounts()
+        {
+            var items = ItemList.SelectMany(i => i switch
+            {
+                ProductItem p => new IDiscounted[] { p }.Concat(p.Modifiers),
+                ServiceItem s => new IDiscounted[] { s },
+                CompoundItem c => new IDiscounted[] { c.Primary, c.Secondary }.Where(x => x != null)
+                    .Concat(c.Primary?.ModifierItems ?? new List<ModifierItem>())
+                    .Concat(c.Secondary?.ModifierItems ?? new List<ModifierItem>()).Concat(c.Common),
+                _ => Enumerable.Empty<IDiscounted>()
+            });
+            foreach (var item in items)
+                item.DiscountSum = Discounts.Sum(d => d.SumByItem.TryGetValue(item.Id, out var sum) ? sum : 0);
+        }
 
         private static decimal ItemSum(IOrderRootItem item) => item switch
         {

@@ -134,6 +134,14 @@ namespace Clients.SailPlay.Clients
         /// <inheritdoc />
         public RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user, int? timeoutSeconds = null)
             => Send(Method.Post, "basket/calc/", () => SailPlayStore.Calc(CalcRequestContent.FromParameters(parameters, user)), timeoutSeconds);
+
+        /// <inheritdoc />
+        public RestResponse<BaseSailPlayResponceContent> AddCategories(List<BasketCategory> categories)
+            => Send(Method.Post, "basket/categories/add/", () => SailPlayStore.AddCategories(categories));
+
+        /// <inheritdoc />
+        public RestResponse<BaseSailPlayResponceContent> AddProducts(List<BasketProduct> products)
+            => Send(Method.Post, "basket/products/add/", () => SailPlayStore.AddProducts(products));
     }
 
     /// <inheritdoc cref="ISenderClient" />

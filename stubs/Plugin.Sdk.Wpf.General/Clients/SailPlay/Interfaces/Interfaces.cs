@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Clients.SailPlay.Base;
 using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
+using Clients.SailPlay.RequestContent;
 using Clients.SailPlay.ResponceContent;
 using RestSharp;
 
@@ -64,6 +65,12 @@ namespace Clients.SailPlay.Interfaces
     {
         /// <summary>Расчёт корзины для гостя.</summary>
         RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user, int? timeoutSeconds = null);
+
+        /// <summary>Добавление или обновление категорий каталога (по артикулу).</summary>
+        RestResponse<BaseSailPlayResponceContent> AddCategories(List<BasketCategory> categories);
+
+        /// <summary>Добавление или обновление товаров каталога (по артикулу).</summary>
+        RestResponse<BaseSailPlayResponceContent> AddProducts(List<BasketProduct> products);
     }
 
     /// <summary>Рассылки SailPlay (плагин только регистрирует клиент).</summary>

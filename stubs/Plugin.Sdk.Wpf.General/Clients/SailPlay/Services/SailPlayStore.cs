@@ -20,6 +20,9 @@ namespace Clients.SailPlay.Services
         private static readonly List<SailPlayGuest> Guests = new List<SailPlayGuest>();
         private static readonly List<SailPlayPromocode> Promocodes = new List<SailPlayPromocode>();
         private static readonly List<SailPlayPurchase> Purchases = new List<SailPlayPurchase>();
+        private static readonly Dictionary<string, BasketCategory> BasketCategories = new Dictionary<string, BasketCategory>();
+        private static readonly Dictionary<string, BasketProduct> BasketProducts = new Dictionary<string, BasketProduct>();
+        private static readonly List<(string Resource, int Count)> BasketRequests = new List<(string Resource, int Count)>();
         private static int _lastId;
         private static decimal _accrualPercent = 5m;
         private static decimal _maxPointsShare = 0.5m;
@@ -38,6 +41,9 @@ namespace Clients.SailPlay.Services
                 Guests.Clear();
                 Promocodes.Clear();
                 Purchases.Clear();
+                BasketCategories.Clear();
+                BasketProducts.Clear();
+                BasketRequests.Clear();
                 _accrualPercent = 5m;
                 _maxPointsShare = 0.5m;
                 Online = true;
@@ -291,6 +297,65 @@ namespace Clients.SailPlay.Services
                     ? Error<PurchaseResponceContent>(ResponceStatusCode.PurchaseNotFound, "Покупка не найдена")
                     : ToResponce(purchase);
             }
+        }
+
+        /// <summary>Добавляет или обновляет категории каталога по артикулу; без артикула или названия — ошибка, запрос не принят целиком.</summary>
+        public static BaseSailPlayResponceContent AddCategories(IEnumerable<BasketCategory> categories)
+        {
+            lock (Sync)
+            {
+                var list = categories?.ToList() ?? new List<BasketCategory>();
+                if (list.Any(x => string.IsNullOrWhiteSpace(x?.Sku) || string.IsNullOrWhiteSpace(x.Name)))
+                    return Error<BaseSailPlayResponceContent>(ResponceStatusCode.InvalidParameters, "Не указан артикул или название категории");
+
+                foreach (var category in list)
+                    BasketCategories[category.Sku] = new BasketCategory { Sku = category.Sku, Name = category.Name, ParentSku = category.ParentSku };
+                BasketRequests.Add(("basket/categories/add/", list.Count));
+                return new BaseSailPlayResponceContent { Status = ResponceStatus.Ok };
+            }
+        }
+
+        /// <summary>
+        /// Добавляет или обновляет товары каталога по артикулу; без артикула или названия, либо с неизвестной
+        /// категорией — ошибка, запрос не принят целиком.
+        /// </summary>
+        public static BaseSailPlayResponceContent AddProducts(IEnumerable<BasketProduct> products)
+        {
+            lock (Sync)
+            {
+                var list = products?.ToList() ?? new List<BasketProduct>();
+                if (list.Any(x => string.IsNullOrWhiteSpace(x?.Sku) || string.IsNullOrWhiteSpace(x.Name)))
+                    return Error<BaseSailPlayResponceContent>(ResponceStatusCode.InvalidParameters, "Не указан артикул или название товара");
+                var unknown = list.FirstOrDefault(x => x.CategorySku != null && !BasketCategories.ContainsKey(x.CategorySku));
+                if (unknown != null)
+                    return Error<BaseSailPlayResponceContent>(ResponceStatusCode.InvalidParameters, $"Категория {unknown.CategorySku} не найдена");
+
+                foreach (var product in list)
+                    BasketProducts[product.Sku] = new BasketProduct
+                    {
+                        Sku = product.Sku, Name = product.Name, CategorySku = product.CategorySku, Price = product.Price
+                    };
+                BasketRequests.Add(("basket/products/add/", list.Count));
+                return new BaseSailPlayResponceContent { Status = ResponceStatus.Ok };
+            }
+        }
+
+        /// <summary>Категории каталога, полученные от кассы.</summary>
+        public static IReadOnlyList<BasketCategory> GetBasketCategories()
+        {
+            lock (Sync) return BasketCategories.Values.ToList();
+        }
+
+        /// <summary>Товары каталога, полученные от кассы.</summary>
+        public static IReadOnlyList<BasketProduct> GetBasketProducts()
+        {
+            lock (Sync) return BasketProducts.Values.ToList();
+        }
+
+        /// <summary>Принятые запросы выгрузки каталога по порядку: адрес и число позиций в запросе.</summary>
+        public static IReadOnlyList<(string Resource, int Count)> GetBasketRequests()
+        {
+            lock (Sync) return BasketRequests.ToList();
         }
 
         private static PurchaseResponceContent Apply(SailPlayPurchase purchase, PurchaseRequestContent request, SailPlayGuest guest)

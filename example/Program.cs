@@ -1,0 +1,171 @@
+// The example host: plays iikoFront for the plugin. It seeds the front and the service stand-ins from
+// <front folder>/data.json, starts the plugin through the SDK stand-in's loader, then reads commands
+// from standard input, one per line, and prints what the front shows. Logs go to standard error.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Clients.Certificates.Services;
+using Clients.Payload.Services;
+using Clients.SailPlay.Services;
+using Newtonsoft.Json.Linq;
+using Plugin.App.EventsHandlers;
+using Plugin.Sdk.Hosting;
+using Resto.Front.Api.Data.Payments;
+using Resto.Front.Host;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var folder = Path.GetFullPath(args.Length > 0 ? args[0] : "front");
+            var front = new Front(Console.WriteLine);
+            Seed(front, JObject.Parse(File.ReadAllText(Path.Combine(folder, "data.json"))));
+
+            var logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Sink(new ErrorSink()).CreateLogger();
+            var loader = new PluginLoader(front, Path.Combine(folder, "Configs"), logger);
+            loader.Start<Plugin.FrontPlugin>();
+            Console.WriteLine($"[host] плагин запущен, создано: {string.Join(", ", loader.Precreated.Select(x => x.GetType().Name))}");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                Console.WriteLine($"> {line}");
+                var parts = line.Split(new[] { ' ' }, 2);
+                var rest = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+                if (parts[0] == "stop") break;
+                try
+                {
+                    Run(front, loader, parts[0], rest);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"[host] {e.GetType().Name}: {e.Message}");
+                }
+            }
+
+            loader.Stop();
+            Console.WriteLine("[host] плагин остановлен");
+            return 0;
+        }
+
+        private static void Run(Front front, PluginLoader loader, string command, string rest)
+        {
+            var args = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var order = front.CurrentOrder;
+            switch (command)
+            {
+                case "open":
+                    order = front.OpenOrder();
+                    AddProducts(front, order, args);
+                    PrintOrder(front, order);
+                    break;
+                case "delivery":
+                    order = front.OpenOrder(new DeliveryOrder { CustomerClient = new Client { Name = "Гость доставки", Phone = args[0] } });
+                    AddProducts(front, order, args.Skip(1));
+                    PrintOrder(front, order);
+                    break;
+                case "add":
+                    AddProducts(front, order, args);
+                    PrintOrder(front, order);
+                    break;
+                case "scan":
+                    front.ScanBarcode(rest);
+                    PrintOrder(front, order);
+                    break;
+                case "edit":
+                    front.ShowScreen(new OrderEditScreen(order));
+                    PrintOrder(front, order);
+                    break;
+                case "topay":
+                    front.GoToPayment(order);
+                    PrintOrder(front, order);
+                    break;
+                case "payment":
+                    var type = front.PaymentTypes.First(t => t.Name == args[0] || t.SystemKey == args[0]);
+                    front.AddPaymentByHand(order, type, decimal.Parse(args[1], CultureInfo.InvariantCulture));
+                    PrintOrder(front, order);
+                    break;
+                case "delete-payment":
+                    front.DeletePaymentItem(order.PaymentList[int.Parse(args[0]) - 1], order, front.Credentials);
+                    PrintOrder(front, order);
+                    break;
+                case "pay":
+                    front.PayOrder(order, false, front.Credentials);
+                    PrintOrder(front, order);
+                    break;
+                case "answer":
+                    front.ViewManager.Answers.Enqueue(rest);
+                    break;
+                case "com":
+                    loader.Precreated.OfType<CashierlessPaymentHandler>().Single().CashierlessPaymentScanned(rest);
+                    PrintOrder(front, front.Orders.Last());
+                    break;
+                case "order":
+                    PrintOrder(front, order);
+                    break;
+                case "guest":
+                    var user = SailPlayStore.GetUser(Clients.SailPlay.Params.UserIdParam.Phone, rest, false);
+                    Console.WriteLine(user.Status == Clients.SailPlay.Enums.ResponceStatus.Ok
+                        ? $"[sailplay] гость {user.Phone}, карта {user.OriginUserId}, баллы {user.Points.Confirmed} (+{user.Points.Unconfirmed}), теги: {string.Join(", ", user.Tags)}"
+                        : $"[sailplay] гость {rest} не найден");
+                    break;
+                default:
+                    Console.WriteLine($"[host] неизвестная команда {command}");
+                    break;
+            }
+        }
+
+        private static void AddProducts(Front front, Order order, IEnumerable<string> numbers)
+        {
+            foreach (var number in numbers)
+                front.AddProduct(order, front.Products.First(p => p.Number == number));
+        }
+
+        private static void PrintOrder(Front front, Order order)
+        {
+            if (order == null) return;
+            var client = front.Clients.FirstOrDefault(c => order.CustomerIds.Contains(c.Id));
+            Console.WriteLine($"[order {order.Number}] {order.Status}, гость: {(client == null ? "нет" : $"{client.Name} {client.Phone} {client.CardNumber}")}");
+            foreach (var item in order.ItemList.OfType<ProductItem>().Where(i => !i.Deleted))
+                Console.WriteLine($"  {item.Product.Number} {item.Product.Name} x{item.Amount} = {item.ResultSum}");
+            foreach (var discount in order.Discounts)
+                Console.WriteLine($"  скидка {discount.Discount.DiscountType.Name}: {discount.DiscountSum}");
+            foreach (var payment in order.PaymentList)
+                Console.WriteLine($"  оплата {payment.Type.Name}: {payment.Sum} ({payment.Status})");
+            Console.WriteLine($"  итого {order.ResultSum}");
+        }
+
+        private static void Seed(Front front, JObject data)
+        {
+            var section = new Entity("Зал");
+            front.Sections.Add(section);
+            foreach (var group in data["groups"] ?? new JArray())
+                front.Groups.Add(new ProductGroup(front) { Id = (Guid)group["id"], Name = (string)group["name"], Number = (string)group["number"] });
+            foreach (var product in (data["products"] ?? new JArray()).ToObject<List<Product>>())
+            {
+                product.Sections.Add(section);
+                front.Products.Add(product);
+            }
+            front.PaymentTypes.AddRange((data["paymentTypes"] ?? new JArray()).ToObject<List<PaymentType>>());
+            front.DiscountTypes.AddRange((data["discountTypes"] ?? new JArray()).ToObject<List<DiscountType>>());
+            SailPlayStore.Seed(data["sailPlay"]?.ToObject<SailPlaySeed>());
+            CertificatesStore.Seed((data["certificates"] ?? new JArray()).ToObject<List<CertificateRecord>>());
+            PayloadStore.Seed((data["payloads"] ?? new JArray()).ToObject<List<PayloadRecord>>());
+        }
+
+        private sealed class ErrorSink : ILogEventSink
+        {
+            public void Emit(LogEvent logEvent) =>
+                Console.Error.WriteLine($"[log {logEvent.Level}] {logEvent.RenderMessage()}{(logEvent.Exception == null ? "" : " " + logEvent.Exception.Message)}");
+        }
+    }
+}
