@@ -97,6 +97,7 @@ namespace Plugin.Tests
             var order = host.Front.OpenOrder();
 
             Assert.False(host.Front.ScanBarcode("79001234567"));
+            Assert.False(host.Front.ScanBarcode("s_p:{\"gst\":{\"p_n\":\"79001234567\"}}"));
             Assert.Null(GuestOf(host, order));
         }
     }

@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using Plugin.App.Interfaces;
 using Resto.Front.Host;
 using Xunit;
+using YandexPay.Sdk.Interfaces;
 
 namespace Plugin.Tests
 {
@@ -20,7 +21,11 @@ namespace Plugin.Tests
                 new SailPlayGuest { Phone = "79001234567", OriginUserId = "1234567890" },
                 new SailPlayGuest { Phone = "79007654321", OriginUserId = "2222222222" }
             },
-            Promocodes = new List<SailPlayPromocode> { new SailPlayPromocode { Number = "SALE10", DiscountPercent = 10 } },
+            Promocodes = new List<SailPlayPromocode>
+            {
+                new SailPlayPromocode { Number = "SALE10", DiscountPercent = 10 },
+                new SailPlayPromocode { Number = "MINE", DiscountPercent = 20, OwnerPhone = "79001234567" }
+            },
             Purchases = new List<SailPlayPurchase>
             {
                 new SailPlayPurchase
@@ -50,12 +55,14 @@ namespace Plugin.Tests
             using var host = Host();
             var order = host.Front.OpenOrder();
 
-            Assert.True(host.Front.ScanBarcode("s_p:{\"gst\":{\"p_n\":\"79001234567\"},\"order\":\"SP-1\"}"));
+            Assert.True(host.Front.ScanBarcode("s_p:{\"gst\":{\"p_n\":\"79001234567\",\"yap_t\":\"YAQR1,X,79001234567\"},\"order\":\"SP-1\"}"));
 
             Assert.Equal("1234567890", GuestOf(host, order).CardNumber);
             var item = Assert.Single(order.ItemList.OfType<ProductItem>());
             Assert.Equal(("101", 2m), (item.Product.Number, item.Amount));
             Assert.Contains(host.Lines, l => l.StartsWith("[popup]") && l.Contains("Нет в меню (999)"));
+            var session = host.Loader.Container.Resolve<IYPayService>().GetSession(order.Id);
+            Assert.Equal(("YAQR1,X,79001234567", GuestOf(host, order).Id), (session.CpqrPayload, session.ClientId));
         }
 
         [Fact]
@@ -71,11 +78,41 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void YandexQrCodeChecksInByItsPhoneAndAddsItsPromocode()
+        {
+            using var host = Host();
+            var order = host.Front.OpenOrder();
+
+            Assert.True(host.Front.ScanBarcode("YAQR1,X,79007654321,SALE10"));
+
+            Assert.Equal("2222222222", GuestOf(host, order).CardNumber);
+            Assert.Equal(new[] { "SALE10" }, host.Loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order));
+            Assert.Equal("YAQR1,X,79007654321,SALE10", host.Loader.Container.Resolve<IYPayService>().GetSession(order.Id).CpqrPayload);
+        }
+
+        [Fact]
+        public void BrokenCodesAndRefusedPromocodesShowTheirMessages()
+        {
+            using var host = Host();
+            var order = host.Front.OpenOrder();
+
+            Assert.False(host.Front.ScanBarcode("s_p:{broken"));
+            Assert.False(host.Front.ScanBarcode("s_p:{}"));
+            Assert.Equal(2, host.Lines.Count(l => l == "[warning] Отсканирован некорректный qr-код"));
+
+            Assert.False(host.Front.ScanBarcode("s_p:{\"p_code\":\"NOPE\"}"));
+            Assert.Contains("[notification] Ошибка добавления промокода: Промокод не был найден. [ОК]", host.Lines);
+            Assert.False(host.Front.ScanBarcode("s_p:{\"p_code\":\"MINE\"}"));
+            Assert.Contains("[notification] Ошибка добавления промокода: Промокод не доступен. [ОК]", host.Lines);
+            Assert.Empty(host.Loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order));
+        }
+
+        [Fact]
         public void ToppenCodeChecksInTheGuestOfItsPayload()
         {
             using var host = Host();
             PayloadStore.Reset();
-            PayloadStore.Put("edqr:abc", JObject.Parse("{\"gst\":{\"p_n\":\"79007654321\"}}"));
+            PayloadStore.Put("edqr:abc", JObject.Parse("{\"gst\":{\"c_n\":\"2222222222\"}}"));
             var order = host.Front.OpenOrder();
 
             Assert.True(host.Front.ScanBarcode("edqr:abc"));
