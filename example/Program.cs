@@ -9,7 +9,9 @@ using System.Linq;
 using Clients.Certificates.Services;
 using Clients.Payload.Services;
 using Clients.SailPlay.Services;
+using Autofac;
 using Newtonsoft.Json.Linq;
+using Plugin.App.Interfaces;
 using Plugin.App.EventsHandlers;
 using Plugin.Sdk.Hosting;
 using Resto.Front.Api.Data.Payments;
@@ -17,6 +19,7 @@ using Resto.Front.Host;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using YandexPay.Sdk.Interfaces;
 
 namespace Example
 {
@@ -66,51 +69,51 @@ namespace Example
                 case "open":
                     order = front.OpenOrder();
                     AddProducts(front, order, args);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "delivery":
                     order = front.OpenOrder(new DeliveryOrder { CustomerClient = new Client { Name = "Гость доставки", Phone = args[0] } });
                     AddProducts(front, order, args.Skip(1));
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "add":
                     AddProducts(front, order, args);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "scan":
                     front.ScanBarcode(rest);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "edit":
                     front.ShowScreen(new OrderEditScreen(order));
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "topay":
                     front.GoToPayment(order);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "payment":
                     var type = front.PaymentTypes.First(t => t.Name == args[0] || t.SystemKey == args[0]);
                     front.AddPaymentByHand(order, type, decimal.Parse(args[1], CultureInfo.InvariantCulture));
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "delete-payment":
                     front.DeletePaymentItem(order.PaymentList[int.Parse(args[0]) - 1], order, front.Credentials);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "pay":
                     front.PayOrder(order, false, front.Credentials);
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "answer":
                     front.ViewManager.Answers.Enqueue(rest);
                     break;
                 case "com":
                     loader.Precreated.OfType<CashierlessPaymentHandler>().Single().CashierlessPaymentScanned(rest);
-                    PrintOrder(front, front.Orders.Last());
+                    PrintOrder(front, loader, front.Orders.Last());
                     break;
                 case "order":
-                    PrintOrder(front, order);
+                    PrintOrder(front, loader, order);
                     break;
                 case "guest":
                     var user = SailPlayStore.GetUser(Clients.SailPlay.Params.UserIdParam.Phone, rest, false);
@@ -130,7 +133,7 @@ namespace Example
                 front.AddProduct(order, front.Products.First(p => p.Number == number));
         }
 
-        private static void PrintOrder(Front front, Order order)
+        private static void PrintOrder(Front front, PluginLoader loader, Order order)
         {
             if (order == null) return;
             var client = front.Clients.FirstOrDefault(c => order.CustomerIds.Contains(c.Id));
@@ -141,6 +144,10 @@ namespace Example
                 Console.WriteLine($"  скидка {discount.Discount.DiscountType.Name}: {discount.DiscountSum}");
             foreach (var payment in order.PaymentList)
                 Console.WriteLine($"  оплата {payment.Type.Name}: {payment.Sum} ({payment.Status})");
+            var promocodes = loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order);
+            if (promocodes.Count > 0) Console.WriteLine($"  промокоды: {string.Join(", ", promocodes)}");
+            var session = loader.Container.Resolve<IYPayService>().GetSession(order.Id);
+            if (session != null) Console.WriteLine($"  сессия Яндекс Пэй: {session.CpqrPayload}");
             Console.WriteLine($"  итого {order.ResultSum}");
         }
 
