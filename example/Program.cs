@@ -129,8 +129,12 @@ namespace Example
 
         private static void AddProducts(Front front, Order order, IEnumerable<string> numbers)
         {
-            foreach (var number in numbers)
-                front.AddProduct(order, front.Products.First(p => p.Number == number));
+            // "900+901": product 900 with the modifier 901.
+            foreach (var numbers2 in numbers.Select(n => n.Split('+')))
+            {
+                var item = front.AddProduct(order, front.Products.First(p => p.Number == numbers2[0]));
+                item.Modifiers.AddRange(numbers2.Skip(1).Select(n => new ModifierItem { Product = front.Products.First(p => p.Number == n) }));
+            }
         }
 
         private static void PrintOrder(Front front, PluginLoader loader, Order order)
@@ -139,7 +143,7 @@ namespace Example
             var client = front.Clients.FirstOrDefault(c => order.CustomerIds.Contains(c.Id));
             Console.WriteLine($"[order {order.Number}] {order.Status}, гость: {(client == null ? "нет" : $"{client.Name} {client.Phone} {client.CardNumber}")}");
             foreach (var item in order.ItemList.OfType<ProductItem>().Where(i => !i.Deleted))
-                Console.WriteLine($"  {item.Product.Number} {item.Product.Name} x{item.Amount} = {item.ResultSum}");
+                Console.WriteLine($"  {item.Product.Number} {item.Product.Name}{string.Concat(item.Modifiers.Select(m => " + " + m.Product.Name))} x{item.Amount} = {item.ResultSum}");
             foreach (var discount in order.Discounts)
                 Console.WriteLine($"  скидка {discount.Discount.DiscountType.Name}: {discount.DiscountSum}");
             foreach (var payment in order.PaymentList)

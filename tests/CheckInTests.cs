@@ -51,7 +51,7 @@ namespace Plugin.Tests
 
             Assert.True(host.Front.ScanBarcode("+7 (900) 123-45-67"));
             Assert.Equal("1234567890", GuestOf(host, order).CardNumber);
-            var users = host.Loader.Container.Resolve<IOrderUserService>();
+            var users = host.Resolve<IOrderUserService>();
             Assert.Equal("79001234567", users.GetUserPhone(order));
             Assert.Equal(150, users.GetUserData(order).Points.Confirmed);
 

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Autofac;
 using Clients.SailPlay.Services;
 using Newtonsoft.Json.Linq;
 using Plugin.Sdk.Hosting;
 using Resto.Front.Host;
+using System.Linq;
+using Resto.Front.Api.Data.Payments;
 using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using Xunit;
 
 // The stand-in services and PluginContext are static: one plugin at a time.
@@ -27,15 +32,55 @@ namespace Plugin.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "Configs"));
             File.WriteAllText(Path.Combine(Folder, "Configs", "SailPlayPluginConfig.json"),
                 JObject.FromObject(config ?? new { }).ToString());
-            Front = new Front(line => Lines.Add(line));
-            Loader = new PluginLoader(Front, Path.Combine(Folder, "Configs"), new LoggerConfiguration().CreateLogger());
+            Front = new Front(line => { lock (Lines) Lines.Add(line); });
+            Front.Products.AddRange(new[] { Product("Борщ", "101", 350), Product("Пельмени", "102", 450), Product("Морс", "103", 150) });
+            Front.PaymentTypes.AddRange(new[]
+            {
+                new PaymentType { Name = "Наличные", Kind = PaymentTypeKind.Cash, SystemKey = "" },
+                new PaymentType { Name = "SailPlay", Kind = PaymentTypeKind.External, SystemKey = "sp_points" },
+                new PaymentType { Name = "Сертификат", Kind = PaymentTypeKind.External, SystemKey = "certificate_pay" },
+                new PaymentType { Name = "Яндекс Пэй", Kind = PaymentTypeKind.External, SystemKey = "YandexPay_QuickPayment" }
+            });
+            Front.DiscountTypes.Add(new DiscountType { Name = "SailPlay" });
+            var logger = new LoggerConfiguration().WriteTo.Sink(new LinesSink(Lines)).CreateLogger();
+            Loader = new PluginLoader(Front, Path.Combine(Folder, "Configs"), logger);
             Loader.Start<Plugin.FrontPlugin>();
         }
 
         public string Folder { get; }
+
+        public Order Order(params string[] numbers)
+        {
+            var order = Front.OpenOrder();
+            foreach (var number in numbers) Front.AddProduct(order, Front.Products.First(p => p.Number == number));
+            return order;
+        }
+
+        public T Resolve<T>() => Loader.Container.Resolve<T>();
+
+        public PaymentType PaymentType(string key) => Front.PaymentTypes.First(t => t.SystemKey == key);
+
+        private Product Product(string name, string number, decimal price)
+        {
+            var product = new Product { Name = name, Number = number, Price = price };
+            product.Sections.Add(Front.Sections.FirstOrDefault() ?? new Entity("Зал"));
+            if (Front.Sections.Count == 0) Front.Sections.Add((Entity)product.Sections[0]);
+            return product;
+        }
         public Front Front { get; }
         public PluginLoader Loader { get; }
         public List<string> Lines { get; } = new List<string>();
+
+        /// <summary>Log events land among the front's lines as "[log Level] message".</summary>
+        private sealed class LinesSink : ILogEventSink
+        {
+            private readonly List<string> _lines;
+            public LinesSink(List<string> lines) => _lines = lines;
+            public void Emit(LogEvent logEvent)
+            {
+                lock (_lines) _lines.Add($"[log {logEvent.Level}] {logEvent.RenderMessage()}");
+            }
+        }
 
         public void Dispose()
         {

@@ -40,12 +40,7 @@ namespace Plugin.Tests
             }
         };
 
-        private static PluginHost Host()
-        {
-            var host = new PluginHost(sailPlay: Seed());
-            host.Front.Products.Add(new Resto.Front.Host.Product { Name = "Борщ", Number = "101", Price = 350 });
-            return host;
-        }
+        private static PluginHost Host() => new PluginHost(sailPlay: Seed());
 
         private static Client GuestOf(PluginHost host, Order order) => host.Front.Clients.SingleOrDefault(c => order.CustomerIds.Contains(c.Id));
 
@@ -61,7 +56,7 @@ namespace Plugin.Tests
             var item = Assert.Single(order.ItemList.OfType<ProductItem>());
             Assert.Equal(("101", 2m), (item.Product.Number, item.Amount));
             Assert.Contains(host.Lines, l => l.StartsWith("[popup]") && l.Contains("Нет в меню (999)"));
-            var session = host.Loader.Container.Resolve<IYPayService>().GetSession(order.Id);
+            var session = host.Resolve<IYPayService>().GetSession(order.Id);
             Assert.Equal(("YAQR1,X,79001234567", GuestOf(host, order).Id), (session.CpqrPayload, session.ClientId));
         }
 
@@ -74,7 +69,7 @@ namespace Plugin.Tests
             Assert.True(host.Front.ScanBarcode("s_p:{\"p_code\":\"SALE10\"}"));
 
             Assert.Null(GuestOf(host, order));
-            Assert.Equal(new[] { "SALE10" }, host.Loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order));
+            Assert.Equal(new[] { "SALE10" }, host.Resolve<IOrderPromocodeService>().GetPromocodes(order));
         }
 
         [Fact]
@@ -86,8 +81,8 @@ namespace Plugin.Tests
             Assert.True(host.Front.ScanBarcode("YAQR1,X,79007654321,SALE10"));
 
             Assert.Equal("2222222222", GuestOf(host, order).CardNumber);
-            Assert.Equal(new[] { "SALE10" }, host.Loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order));
-            Assert.Equal("YAQR1,X,79007654321,SALE10", host.Loader.Container.Resolve<IYPayService>().GetSession(order.Id).CpqrPayload);
+            Assert.Equal(new[] { "SALE10" }, host.Resolve<IOrderPromocodeService>().GetPromocodes(order));
+            Assert.Equal("YAQR1,X,79007654321,SALE10", host.Resolve<IYPayService>().GetSession(order.Id).CpqrPayload);
         }
 
         [Fact]
@@ -104,7 +99,7 @@ namespace Plugin.Tests
             Assert.Contains("[notification] Ошибка добавления промокода: Промокод не был найден. [ОК]", host.Lines);
             Assert.False(host.Front.ScanBarcode("s_p:{\"p_code\":\"MINE\"}"));
             Assert.Contains("[notification] Ошибка добавления промокода: Промокод не доступен. [ОК]", host.Lines);
-            Assert.Empty(host.Loader.Container.Resolve<IOrderPromocodeService>().GetPromocodes(order));
+            Assert.Empty(host.Resolve<IOrderPromocodeService>().GetPromocodes(order));
         }
 
         [Fact]
