@@ -13,6 +13,7 @@ using Autofac;
 using Newtonsoft.Json.Linq;
 using Plugin.App.Interfaces;
 using Plugin.App.EventsHandlers;
+using Plugin.App.Helpers;
 using Plugin.Sdk.Hosting;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Host;
@@ -100,6 +101,21 @@ namespace Example
                 case "delete-payment":
                     front.DeletePaymentItem(order.PaymentList[int.Parse(args[0]) - 1], order, front.Credentials);
                     PrintOrder(front, loader, order);
+                    break;
+                case "process":
+                    front.ProcessPayment(order, order.PaymentList[int.Parse(args[0]) - 1]);
+                    PrintOrder(front, loader, order);
+                    break;
+                case "reopen":
+                    front.Reopen(order);
+                    PrintOrder(front, loader, order);
+                    break;
+                case "purchase":
+                    var purchase = SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
+                    Console.WriteLine(purchase.Purchase == null
+                        ? $"[sailplay] покупки заказа {order.Number} нет"
+                        : $"[sailplay] покупка {purchase.Purchase.OrderNum}: состояние {purchase.Purchase.State}, списано {purchase.Purchase.PointsSpent}, начислено {purchase.Purchase.PointsEarned}, "
+                          + string.Join(", ", purchase.Cart.Positions.Select(p => $"{p.Sku} x{p.Quantity} {p.NewPrice}")));
                     break;
                 case "pay":
                     front.PayOrder(order, false, front.Credentials);

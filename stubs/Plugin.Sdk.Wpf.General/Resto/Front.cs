@@ -133,7 +133,15 @@ namespace Resto.Front.Host
         {
             var session = CreateEditSession();
             var item = session.AddPaymentItem(sum, null, type, order);
-            SubmitChanges(session, Credentials);
+            try
+            {
+                SubmitChanges(session, Credentials);
+            }
+            catch (Exception e) when (e is PaymentActionFailedException || e is PaymentActionCancelledException)
+            {
+                Show($"[error] {e.Message}");
+                return null;
+            }
             return (PaymentItem)item;
         }
 
@@ -194,17 +202,42 @@ namespace Resto.Front.Host
             if (o.Status >= OrderStatus.Closed) throw new ConstraintViolationException($"Заказ {o.Number} уже закрыт");
             if (o.PaymentList.Sum(p => p.Sum) < o.ResultSum)
                 throw new ConstraintViolationException($"Оплат заказа {o.Number} не хватает: {o.PaymentList.Sum(p => p.Sum)} из {o.ResultSum}");
-            foreach (var payment in o.PaymentList.Where(p => p.Status == PaymentStatus.New).ToList())
-            {
-                var processor = GetProcessor(GetPaymentSystemKey(payment.Type));
-                processor?.Pay(payment.Sum, o, payment, payment.TransactionId, PointOfSale, Cashier, this, Printer, ViewManager, new PaymentDataContext(payment));
-                payment.Status = PaymentStatus.Processed;
-            }
+            if (o.PaymentList.Where(p => p.Status == PaymentStatus.New).ToList().Any(p => !ProcessPayment(o, p))) return;
             o.Status = OrderStatus.Closed;
             o.CloseTime = DateTime.Now;
             o.LastChangedTerminalId = Terminal.Id;
             Show($"[order] заказ {o.Number} оплачен и закрыт");
             Changed(o);
+        }
+
+        /// <summary>
+        /// Processes one payment of the order by its payment processor; a refusal is shown and leaves
+        /// the payment unprocessed.
+        /// </summary>
+        public bool ProcessPayment(Order order, PaymentItem payment)
+        {
+            try
+            {
+                GetProcessor(GetPaymentSystemKey(payment.Type))?.Pay(payment.Sum, order, payment, payment.TransactionId, PointOfSale, Cashier, this, Printer, ViewManager, new PaymentDataContext(payment));
+            }
+            catch (Exception e) when (e is PaymentActionFailedException || e is PaymentActionCancelledException)
+            {
+                Show($"[error] {e.Message}");
+                return false;
+            }
+            payment.Status = PaymentStatus.Processed;
+            Changed(order);
+            return true;
+        }
+
+        /// <summary>Reopens a closed order: its payments are to be processed again.</summary>
+        public void Reopen(Order order)
+        {
+            order.Status = OrderStatus.New;
+            order.CloseTime = null;
+            order.PaymentList.ForEach(p => p.Status = PaymentStatus.New);
+            Show($"[order] заказ {order.Number} открыт заново");
+            Changed(order);
         }
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
