@@ -118,15 +118,19 @@ namespace Example
                           + string.Join(", ", purchase.Cart.Positions.Select(p => $"{p.Sku} x{p.Quantity} {p.NewPrice}")));
                     break;
                 case "pay":
-                    front.PayOrder(order, false, front.Credentials);
+                    front.Pay(order);
                     PrintOrder(front, loader, order);
                     break;
                 case "answer":
                     front.ViewManager.Answers.Enqueue(rest);
                     break;
                 case "com":
-                    loader.Precreated.OfType<CashierlessPaymentHandler>().Single().CashierlessPaymentScanned(rest);
+                    // "{order}" stands for the current order's id.
+                    loader.Precreated.OfType<CashierlessPaymentHandler>().Single().CashierlessPaymentScanned(rest.Replace("{order}", order?.Id.ToString()));
                     PrintOrder(front, loader, front.Orders.Last());
+                    break;
+                case "wait":
+                    System.Threading.Thread.Sleep(int.Parse(args[0]));
                     break;
                 case "order":
                     PrintOrder(front, loader, order);

@@ -46,7 +46,7 @@ namespace Plugin.Tests
             Assert.Equal(300m, payment.Sum);
             host.Front.AddPaymentByHand(order, host.PaymentType(""), 500);
 
-            host.Front.PayOrder(order, false, host.Front.Credentials);
+            host.Front.Pay(order);
             Assert.Equal(OrderStatus.Closed, order.Status);
             Assert.Equal((HoldStatus.Held, 300m), (CertificatesStore.GetHolds().Single().Status, CertificatesStore.GetHolds().Single().Amount));
             Assert.Equal(0m, Balance("111122223333"));
@@ -116,7 +116,7 @@ namespace Plugin.Tests
             var (host, order, payment) = OnPayment();
             using var _ = host;
             host.Front.AddPaymentByHand(order, host.PaymentType(""), 500);
-            host.Front.PayOrder(order, false, host.Front.Credentials);
+            host.Front.Pay(order);
             var worker = host.Loader.Precreated.OfType<CertificateCaptureWorker>().Single();
             var certificates = host.Resolve<ICertificateService>();
 

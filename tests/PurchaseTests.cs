@@ -38,7 +38,7 @@ namespace Plugin.Tests
             var (host, order) = WithPoints();
             using var _ = host;
 
-            host.Front.PayOrder(order, false, host.Front.Credentials);
+            host.Front.Pay(order);
 
             var purchase = Purchase(order);
             Assert.Equal(OrderStatus.Closed, order.Status);
@@ -48,7 +48,7 @@ namespace Plugin.Tests
             Assert.False(_guest.IsCheckedIn);
 
             host.Front.Reopen(order);
-            host.Front.PayOrder(order, false, host.Front.Credentials);
+            host.Front.Pay(order);
             Assert.Equal(OrderStatus.Closed, order.Status);
             Assert.Equal(200m, _guest.PointsConfirmed);
             Assert.Contains(host.Lines, l => l.StartsWith("[order] заказ 1 оплачен"));
@@ -61,7 +61,7 @@ namespace Plugin.Tests
             using var _ = host;
             SailPlayStore.Online = false;
 
-            host.Front.PayOrder(order, false, host.Front.Credentials);
+            host.Front.Pay(order);
 
             Assert.Contains("[error] Не удалось списать бонусы в SailPlay.", host.Lines);
             Assert.Equal(OrderStatus.New, order.Status);
@@ -73,7 +73,7 @@ namespace Plugin.Tests
             var (host, order) = WithPoints(new { OrderHandlingRule = new { SendingHallOrders = false } });
             using (host)
             {
-                host.Front.PayOrder(order, false, host.Front.Credentials);
+                host.Front.Pay(order);
                 Assert.Equal(OrderStatus.Closed, order.Status);
                 Assert.False(Purchase(order).Status == ResponceStatus.Ok);
             }
@@ -82,7 +82,7 @@ namespace Plugin.Tests
             using (host)
             {
                 order.SetParentId(System.Guid.NewGuid(), host.Resolve<IExternalDataService>());
-                host.Front.PayOrder(order, false, host.Front.Credentials);
+                host.Front.Pay(order);
                 Assert.Equal(OrderStatus.Closed, order.Status);
                 Assert.False(Purchase(order).Status == ResponceStatus.Ok);
             }

@@ -202,7 +202,8 @@ namespace Resto.Front.Host
             if (o.Status >= OrderStatus.Closed) throw new ConstraintViolationException($"Заказ {o.Number} уже закрыт");
             if (o.PaymentList.Sum(p => p.Sum) < o.ResultSum)
                 throw new ConstraintViolationException($"Оплат заказа {o.Number} не хватает: {o.PaymentList.Sum(p => p.Sum)} из {o.ResultSum}");
-            if (o.PaymentList.Where(p => p.Status == PaymentStatus.New).ToList().Any(p => !ProcessPayment(o, p))) return;
+            foreach (var payment in o.PaymentList.Where(p => p.Status == PaymentStatus.New).ToList())
+                Process(o, payment);
             o.Status = OrderStatus.Closed;
             o.CloseTime = DateTime.Now;
             o.LastChangedTerminalId = Terminal.Id;
@@ -214,20 +215,30 @@ namespace Resto.Front.Host
         /// Processes one payment of the order by its payment processor; a refusal is shown and leaves
         /// the payment unprocessed.
         /// </summary>
-        public bool ProcessPayment(Order order, PaymentItem payment)
+        public bool ProcessPayment(Order order, PaymentItem payment) => Refusable(() => Process(order, payment));
+
+        /// <summary>The cashier pays and closes the order; a refusal is shown and leaves the order open.</summary>
+        public bool Pay(Order order) => Refusable(() => PayOrder(order, false, Credentials));
+
+        private bool Refusable(Action action)
         {
             try
             {
-                GetProcessor(GetPaymentSystemKey(payment.Type))?.Pay(payment.Sum, order, payment, payment.TransactionId, PointOfSale, Cashier, this, Printer, ViewManager, new PaymentDataContext(payment));
+                action();
+                return true;
             }
             catch (Exception e) when (e is PaymentActionFailedException || e is PaymentActionCancelledException)
             {
                 Show($"[error] {e.Message}");
                 return false;
             }
+        }
+
+        private void Process(Order order, PaymentItem payment)
+        {
+            GetProcessor(GetPaymentSystemKey(payment.Type))?.Pay(payment.Sum, order, payment, payment.TransactionId, PointOfSale, Cashier, this, Printer, ViewManager, new PaymentDataContext(payment));
             payment.Status = PaymentStatus.Processed;
             Changed(order);
-            return true;
         }
 
         /// <summary>Reopens a closed order: its payments are to be processed again.</summary>

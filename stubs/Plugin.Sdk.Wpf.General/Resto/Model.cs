@@ -196,10 +196,11 @@ namespace Resto.Front.Host
         public List<PaymentItem> PaymentList { get; } = new();
         public List<AppliedDiscount> Discounts { get; } = new();
         public List<Guid> Customers { get; } = new();
-        public IReadOnlyList<IOrderRootItem> Items => ItemList;
-        public IReadOnlyList<IPaymentItem> Payments => PaymentList;
-        public IReadOnlyList<IAppliedDiscountItem> AppliedDiscounts => Discounts;
-        public IReadOnlyList<Guid> CustomerIds => Customers;
+        // Copies, as the API's order is a snapshot: changing the order does not change lists already read.
+        public IReadOnlyList<IOrderRootItem> Items => ItemList.ToList();
+        public IReadOnlyList<IPaymentItem> Payments => PaymentList.ToList<IPaymentItem>();
+        public IReadOnlyList<IAppliedDiscountItem> AppliedDiscounts => Discounts.ToList<IAppliedDiscountItem>();
+        public IReadOnlyList<Guid> CustomerIds => Customers.ToList();
         public DateTime OpenTime { get; set; } = DateTime.Now;
         public DateTime? CloseTime { get; set; }
         public IUser Cashier { get; set; }
