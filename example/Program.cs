@@ -161,7 +161,7 @@ namespace Example
         {
             if (order == null) return;
             var client = front.Clients.FirstOrDefault(c => order.CustomerIds.Contains(c.Id));
-            Console.WriteLine($"[order {order.Number}] {order.Status}, гость: {(client == null ? "нет" : $"{client.Name} {client.Phone} {client.CardNumber}")}");
+            Console.WriteLine($"[order {order.Number}] {order.Id} {order.Status}, гость: {(client == null ? "нет" : $"{client.Name} {client.Phone} {client.CardNumber}")}");
             foreach (var item in order.ItemList.OfType<ProductItem>().Where(i => !i.Deleted))
                 Console.WriteLine($"  {item.Product.Number} {item.Product.Name}{string.Concat(item.Modifiers.Select(m => " + " + m.Product.Name))} x{item.Amount} = {item.ResultSum}");
             foreach (var discount in order.Discounts)

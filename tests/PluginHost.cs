@@ -24,7 +24,8 @@ namespace Plugin.Tests
     /// </summary>
     public sealed class PluginHost : IDisposable
     {
-        public PluginHost(object config = null, SailPlaySeed sailPlay = null)
+        /// <param name="waiterServerConfig">Text of WaiterServer/WaiterServerConfig.json beside the configs folder; null: no file.</param>
+        public PluginHost(object config = null, SailPlaySeed sailPlay = null, string waiterServerConfig = null)
         {
             SailPlayStore.Reset();
             SailPlayStore.Seed(sailPlay);
@@ -32,6 +33,11 @@ namespace Plugin.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "Configs"));
             File.WriteAllText(Path.Combine(Folder, "Configs", "SailPlayPluginConfig.json"),
                 JObject.FromObject(config ?? new { }).ToString());
+            if (waiterServerConfig != null)
+            {
+                Directory.CreateDirectory(Path.Combine(Folder, "WaiterServer"));
+                File.WriteAllText(Path.Combine(Folder, "WaiterServer", "WaiterServerConfig.json"), waiterServerConfig);
+            }
             Front = new Front(line => { lock (Lines) Lines.Add(line); });
             Front.Products.AddRange(new[] { Product("Борщ", "101", 350), Product("Пельмени", "102", 450), Product("Морс", "103", 150) });
             Front.PaymentTypes.AddRange(new[]
