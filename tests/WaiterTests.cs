@@ -88,6 +88,25 @@ namespace Plugin.Tests
             Assert.Equal("1234567890", host.Resolve<IOrderUserService>().GetUserCard(order));
         }
 
+        private static bool Answers(int port, System.Guid orderId)
+        {
+            try
+            {
+                return Call(port, "GET", $"{orderId}/payment-limits").Status == 200;
+            }
+            catch (WebException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>The config file is watched: its change arrives after a while.</summary>
+        private static bool Eventually(System.Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            return condition();
+        }
+
         [Fact]
         public void ConfigEditsStopAndMoveTheServer()
         {
@@ -98,12 +117,10 @@ namespace Plugin.Tests
 
             var moved = FreePort();
             File.WriteAllText(configFile, JObject.FromObject(Config(moved)).ToString());
-            System.Threading.Thread.Sleep(1500);
-            Assert.Equal(200, Call(moved, "GET", $"{order.Id}/payment-limits").Status);
+            Assert.True(Eventually(() => Answers(moved, order.Id)));
 
             File.WriteAllText(configFile, JObject.FromObject(Config(moved, false)).ToString());
-            System.Threading.Thread.Sleep(1500);
-            Assert.Throws<WebException>(() => Call(moved, "GET", $"{order.Id}/payment-limits"));
+            Assert.True(Eventually(() => !Answers(moved, order.Id)));
         }
 
         [Fact]
