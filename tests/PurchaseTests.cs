@@ -149,5 +149,27 @@ namespace Plugin.Tests
             var purchase = SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(first.Id, 7));
             Assert.Equal(new[] { "101", "102" }, purchase.Cart.Positions.Select(p => p.Sku));
         }
+
+        [Fact]
+        public void DeliveryOrdersAreHandledBySourceAndLatenessRules()
+        {
+            var rule = new Plugin.App.Models.Configs.SailPlayPluginConfig();
+            rule.OrderHandlingRule.SendingDeliveryOrders = true;
+            rule.OrderHandlingRule.SourcesForSendig.Add("Сайт");
+            rule.OrderHandlingRule.DeltaDeliveryLate = 10;
+            var now = System.DateTime.Now;
+            DeliveryOrder Delivery(string source, int lateMinutes, string tag = null)
+            {
+                var order = new DeliveryOrder { OriginName = source, ExpectedDeliveryTime = now, ActualDeliveryTime = now.AddMinutes(lateMinutes) };
+                if (tag != null) order.TagList.Add(tag);
+                return order;
+            }
+
+            Assert.True(Delivery("сайт", 5).IsUseOrder(rule));
+            Assert.False(Delivery("Агрегатор", 5).IsUseOrder(rule));
+            Assert.False(Delivery(null, 5).IsUseOrder(rule));
+            Assert.False(Delivery("Сайт", 20).IsUseOrder(rule));
+            Assert.True(Delivery("Сайт", 20, "Опоздание заказа").IsUseOrder(rule));
+        }
     }
 }
