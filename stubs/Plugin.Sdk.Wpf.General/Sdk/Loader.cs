@@ -68,8 +68,9 @@ namespace Plugin.Sdk.Hosting
             builder.RegisterGeneric(typeof(RemoteConfigurationService<>)).AsSelf().SingleInstance();
 
             // By convention, as RegisterAssemblyTypes does, but over the types that load: where WPF is
-            // missing (Mono), the views' types do not, and nothing here resolves them.
-            builder.RegisterTypes(LoadableTypes(assembly).ToArray()).AsImplementedInterfaces().AsSelf();
+            // missing (Mono), the views' types do not, and nothing here resolves them. Classes without a public
+            // constructor (Fody's <Assembly>_ProcessedByFody marker) cannot be built and are left out.
+            builder.RegisterTypes(LoadableTypes(assembly).Where(t => t.GetConstructors().Length > 0).ToArray()).AsImplementedInterfaces().AsSelf();
             plugin.Configuration(builder);
 
             Container = builder.Build();
