@@ -46,7 +46,7 @@ namespace Plugin.App.Services.SailPlay
         private static readonly TimeSpan CalcCacheLifetime = TimeSpan.FromHours(1);
 
         private readonly IBasketClient _basketClient;
-        private readonly IUserClient _userClient;
+        private readonly ISailPlayUserService _sailPlayUserService;
         private readonly IOrderUserService _orderUserService;
         private readonly IOrderPromocodeService _promocodeService;
         private readonly IOrderDiscountService _orderDiscountService;
@@ -65,7 +65,7 @@ namespace Plugin.App.Services.SailPlay
         /// </summary>
         public LoyaltySailPlayService(
             IBasketClient basketClient,
-            IUserClient userClient,
+            ISailPlayUserService sailPlayUserService,
             IOrderUserService orderUserService,
             IOrderPromocodeService promocodeService,
             IOrderDiscountService orderDiscountService,
@@ -79,7 +79,7 @@ namespace Plugin.App.Services.SailPlay
             ILogger logger)
         {
             _basketClient = basketClient;
-            _userClient = userClient;
+            _sailPlayUserService = sailPlayUserService;
             _orderUserService = orderUserService;
             _promocodeService = promocodeService;
             _orderDiscountService = orderDiscountService;
@@ -162,29 +162,28 @@ namespace Plugin.App.Services.SailPlay
         {
             var result = new List<PreferenceItem>();
 
-            var privileges = _userClient.GetPrivileges(userIdParam)?.Data?.Privileges;
-            if (privileges != null)
-                result.AddRange(privileges.Select((privilege, index) => new PreferenceItem
-                {
-                    Id = $"privilege-{index}",
-                    Alias = "privilege",
-                    Name = privilege.Description,
-                    Description = $"{privilege.Count} {privilege.CountPostfix}".Trim()
-                }));
+            var value = userIdParam.Value?.ToString();
+            var byCard = userIdParam.Key == UserIdParam.CardNumber;
 
-            var favorites = _userClient.GetFavoriteProducts(userIdParam)?.Data?.Products;
-            if (favorites != null && favorites.Count > 0)
+            var privileges = byCard ? _sailPlayUserService.GetUserPrivileges(value) : _sailPlayUserService.GetUserPrivilegesByPhone(value);
+            result.AddRange(privileges.Select((privilege, index) => new PreferenceItem
             {
-                var sendingById = _basketService.GetSendingSettings().SendingById;
-                var products = _operationService.GetAllProducts();
-                result.AddRange(favorites.Select(favorite => new PreferenceItem
-                {
-                    Id = favorite.Sku,
-                    Alias = "favorite",
-                    Name = products.FirstOrDefault(p => p.GetSailPlayProductSku(sendingById) == favorite.Sku)?.Name ?? favorite.Sku,
-                    Description = "Любимое блюдо"
-                }));
-            }
+                Id = $"privilege-{index}",
+                Alias = "privilege",
+                Name = privilege.Description,
+                Description = $"{privilege.Count} {privilege.CountPostfix}".Trim()
+            }));
+
+            var favorites = byCard ? _sailPlayUserService.GetFavoriteProducts(value) : _sailPlayUserService.GetFavoriteProductsByPhone(value);
+            var sendingById = _basketService.GetSendingSettings().SendingById;
+            var products = _operationService.GetAllProducts();
+            result.AddRange(favorites.Select(favorite => new PreferenceItem
+            {
+                Id = favorite.Sku,
+                Alias = "favorite",
+                Name = products.FirstOrDefault(p => p.GetSailPlayProductSku(sendingById) == favorite.Sku)?.Name ?? favorite.Sku,
+                Description = "Любимое блюдо"
+            }));
 
             _logger.Information("Получено {Count} предложений для гостя {User}", result.Count, userIdParam.Value);
             return result;

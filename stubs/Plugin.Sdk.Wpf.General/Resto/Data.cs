@@ -201,7 +201,6 @@ namespace Resto.Front.Api.Data.Payments
     /// <summary>Additional data of a payment through the front's own loyalty card system.</summary>
     public class IikoCard51PaymentItemAdditionalData : PaymentItemAdditionalData
     {
-        public string Credential { get; set; }
     }
 
     /// <summary>Additional data of a write-off payment.</summary>

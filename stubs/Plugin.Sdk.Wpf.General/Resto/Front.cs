@@ -45,7 +45,6 @@ namespace Resto.Front.Host
         }
 
         public Action<string> Output { get; }
-        public List<string> Shown { get; } = new();
         public IUser Cashier { get; }
         public ICredentials Credentials { get; }
         public ViewManager ViewManager { get; }
@@ -66,11 +65,7 @@ namespace Resto.Front.Host
         public IScreen CurrentScreen { get; private set; }
 
         /// <summary>Writes a line of what the front shows.</summary>
-        public void Show(string line)
-        {
-            lock (_lock) Shown.Add(line);
-            Output(line);
-        }
+        public void Show(string line) => Output(line);
 
         #region Host side
 

@@ -68,9 +68,8 @@ namespace Plugin.Sdk.Hosting
             builder.RegisterGeneric(typeof(RemoteConfigurationService<>)).AsSelf().SingleInstance();
 
             // By convention, as RegisterAssemblyTypes does, but over the types that load: where WPF is
-            // missing (Mono), the views' types do not, and nothing here resolves them. Classes without a public
-            // constructor (Fody's <Assembly>_ProcessedByFody marker) cannot be built and are left out.
-            builder.RegisterTypes(LoadableTypes(assembly).Where(t => t.GetConstructors().Length > 0).ToArray()).AsImplementedInterfaces().AsSelf();
+            // missing (Mono), the views' types do not, and nothing here resolves them.
+            builder.RegisterTypes(LoadableTypes(assembly).ToArray()).AsImplementedInterfaces().AsSelf();
             plugin.Configuration(builder);
 
             Container = builder.Build();
@@ -145,8 +144,10 @@ namespace Plugin.Sdk.Hosting
         {
             try
             {
-                // Checking a cast lays the type out, which loads the types of its fields.
-                return typeof(object).IsAssignableFrom(type) && type.GetConstructors().All(c => c.GetParameters().Length >= 0);
+                // A cast check lays the type out, which loads the types of its fields; reading the constructors'
+                // parameters loads theirs. Types without a public constructor (Fody's <Assembly>_ProcessedByFody
+                // marker) cannot be built and are left out.
+                return typeof(object).IsAssignableFrom(type) && type.GetConstructors().Count(c => c.GetParameters() != null) > 0;
             }
             catch (TypeLoadException)
             {

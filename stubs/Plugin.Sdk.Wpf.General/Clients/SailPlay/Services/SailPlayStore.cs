@@ -340,12 +340,6 @@ namespace Clients.SailPlay.Services
             }
         }
 
-        /// <summary>Категории каталога, полученные от кассы.</summary>
-        public static IReadOnlyList<BasketCategory> GetBasketCategories()
-        {
-            lock (Sync) return BasketCategories.Values.ToList();
-        }
-
         /// <summary>Товары каталога, полученные от кассы.</summary>
         public static IReadOnlyList<BasketProduct> GetBasketProducts()
         {
