@@ -54,37 +54,31 @@ namespace Plugin.Tests
         }
 
         [Fact]
-        public void GuestScreenGetsTheOrdersLoyaltyDataAsPublicData()
+        public void GuestScreenFollowsTheOrdersLoyaltyDataFromTheStart()
         {
             using var host = new PluginHost(sailPlay: Seed());
             var order = host.Order("101", "102");
             host.Front.ScanBarcode("79001234567");
             host.Resolve<IOrderPromocodeService>().AddPromocode(order, "SALE10");
 
-            host.Resolve<IGuestScreenContextService>().UpdateContext(order);
+            host.Front.AddProduct(order, host.Front.Products[2]);
 
             var key = "guest-screen-loyalty-data";
             Assert.True(host.Front.IsOrderExternalDataPublic(order, key));
             var data = JsonConvert.DeserializeObject<LoyaltyData>(host.Front.TryGetOrderExternalDataByKey(order, key));
-            Assert.Equal((500, 36), (data.ClientPointsAvailable, data.OrderPointsEarned));
+            Assert.Equal((500, 42), (data.ClientPointsAvailable, data.OrderPointsEarned));
             Assert.Equal(new[] { "Скидка 10%" }, data.PromotionsAppliedNames);
-
-            host.Resolve<IGuestScreenContextService>().Register();
-            host.Front.AddProduct(order, host.Front.Products[2]);
-            data = JsonConvert.DeserializeObject<LoyaltyData>(host.Front.TryGetOrderExternalDataByKey(order, key));
-            Assert.Equal(42, data.OrderPointsEarned);
         }
 
         [Fact]
-        public void NomenclatureIsSentOnceUntilItChanges()
+        public void NomenclatureIsSentAtStartThenOnlyWhenItChanges()
         {
             using var host = new PluginHost(new { NomenclatureSyncMaxParallelism = 2 });
-            var basket = host.Resolve<ISailPlayBasketService>();
-
-            basket.SendNomenclature();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => host.Lines.ToArray().Any(l => l.Contains("Выгрузка номенклатуры в SailPlay завершена")), 10000));
             Assert.Equal(new[] { "101", "102", "103" }, SailPlayStore.GetBasketProducts().Select(p => p.Sku));
             Assert.Equal(2, SailPlayStore.GetBasketRequests().Count(r => r.Resource.Contains("products")));
 
+            var basket = host.Resolve<ISailPlayBasketService>();
             basket.SendNomenclature();
             Assert.Equal(2, SailPlayStore.GetBasketRequests().Count(r => r.Resource.Contains("products")));
 

@@ -28,6 +28,9 @@ namespace Plugin.Tests
         public PluginHost(object config = null, SailPlaySeed sailPlay = null, string waiterServerConfig = null)
         {
             SailPlayStore.Reset();
+            // The plugin's cache lives as long as the host's process: a fresh one for each plugin started here.
+            LazyCache.CachingService.DefaultCacheProvider = new Lazy<LazyCache.ICacheProvider>(() =>
+                new LazyCache.Providers.MemoryCacheProvider(new Microsoft.Extensions.Caching.Memory.MemoryCache(new Microsoft.Extensions.Caching.Memory.MemoryCacheOptions())));
             SailPlayStore.Seed(sailPlay);
             Folder = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "Configs"));

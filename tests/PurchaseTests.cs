@@ -33,25 +33,49 @@ namespace Plugin.Tests
             SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
 
         [Fact]
-        public void PayingWithPointsSendsAnUnconfirmedPurchaseAndCancelsTheCheckIn()
+        public void PayingWithPointsSendsAnUnconfirmedPurchaseThatClosingConfirms()
         {
             var (host, order) = WithPoints();
             using var _ = host;
 
-            host.Front.Pay(order);
+            Assert.True(host.Front.ProcessPayment(order, order.PaymentList.Single(p => p.Type.Name == "SailPlay")));
 
             var purchase = Purchase(order);
-            Assert.Equal(OrderStatus.Closed, order.Status);
             Assert.Equal((0, 300m), (purchase.Purchase.State, purchase.Purchase.PointsSpent));
             Assert.Equal(new[] { "101", "102" }, purchase.Cart.Positions.Select(p => p.Sku));
             Assert.Equal(200m, _guest.PointsConfirmed);
             Assert.False(_guest.IsCheckedIn);
 
+            host.Front.Pay(order);
+            Assert.Equal((1, 300m), (Purchase(order).Purchase.State, Purchase(order).Purchase.PointsSpent));
+            var confirmed = _guest.PointsConfirmed;
+            Assert.True(confirmed > 200m);
+
             host.Front.Reopen(order);
             host.Front.Pay(order);
             Assert.Equal(OrderStatus.Closed, order.Status);
-            Assert.Equal(200m, _guest.PointsConfirmed);
+            Assert.Equal(1, Purchase(order).Purchase.State);
+            Assert.Equal(confirmed, _guest.PointsConfirmed);
             Assert.Contains(host.Lines, l => l.StartsWith("[order] заказ 1 оплачен"));
+        }
+
+        [Fact]
+        public void ClosingAGuestsOrderPaidInCashSendsItsPurchase()
+        {
+            using var host = new PluginHost(sailPlay: new SailPlaySeed { Guests = new List<SailPlayGuest> { _guest } });
+            var order = host.Order("101", "102");
+            host.Front.ScanBarcode("79001234567");
+            host.Front.AddPaymentByHand(order, host.PaymentType(""), 800);
+            var anonymous = host.Order("103");
+            host.Front.AddPaymentByHand(anonymous, host.PaymentType(""), 150);
+
+            host.Front.Pay(order);
+            host.Front.Pay(anonymous);
+
+            var purchase = Purchase(order).Purchase;
+            Assert.Equal((1, 0m, 40m), (purchase.State, purchase.PointsSpent, purchase.PointsEarned));
+            Assert.Equal(540m, _guest.PointsConfirmed);
+            Assert.False(Purchase(anonymous).Status == ResponceStatus.Ok);
         }
 
         [Fact]

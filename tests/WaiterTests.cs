@@ -84,6 +84,8 @@ namespace Plugin.Tests
             var refused = Call(port, "POST", $"{order.Id}/checkin", "{\"Value\":\"hello\"}");
             Assert.Equal(400, refused.Status);
             Assert.Contains("Message", refused.Body);
+            Assert.Equal(400, Call(port, "POST", $"{order.Id}/checkin", "{\"Value\":\"79990001122\"}").Status);
+            Assert.Null(host.Resolve<IOrderUserService>().GetUserPhone(order));
             Assert.Equal(200, Call(port, "POST", $"{order.Id}/checkin", "{\"Value\":\"1234567890\"}").Status);
             Assert.Equal("1234567890", host.Resolve<IOrderUserService>().GetUserCard(order));
         }

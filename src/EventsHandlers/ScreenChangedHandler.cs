@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Runtime.Remoting;
 using Autofac;
 using Plugin.Sdk.Services;
@@ -14,6 +15,7 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models.SailPlay;
 using Plugin.App.Models;
 using Plugin.App.Enums;
+using Plugin.App.Extensions;
 using Plugin.App.Services.SailPlay;
 using FluentValidation;
 using Polly;
@@ -90,6 +92,12 @@ namespace Plugin.App.EventsHandlers
             _notificationService.ScreenChanged
                 .Subscribe(OnScreenChanged)
                 .DisposeWith(_subscription);
+            // Закрытие заказа: событие изменения заказа в статусе Closed, один раз на каждое закрытие.
+            _notificationService.OrderChanged
+                .Where(x => x.Entity.Status == OrderStatus.Closed)
+                .Distinct(x => (x.Entity.Id, x.Entity.CloseTime))
+                .Subscribe(x => OnOrderClosed(x.Entity))
+                .DisposeWith(_subscription);
         }
 
         #region private methods
@@ -146,6 +154,31 @@ namespace Plugin.App.EventsHandlers
                         "Оплата списалась со счета сертификата. Вернитесь на экран выбора оплаты и удалите оплату сертификатом для возврата средств на сертификат.",
                         "OK");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Сообщает SailPlay о закрытом заказе гостя, если правило OrderHandlingRule его обрабатывает:
+        /// покупка заказа с проведённой оплатой баллами уже отправлена неподтверждённой при оплате и
+        /// подтверждается, любой другой заказ отправляется. Ошибки пишутся в лог.
+        /// </summary>
+        private void OnOrderClosed(IOrder order)
+        {
+            try
+            {
+                if (!order.IsUseOrder(_configurationService.Get()) || _orderUserService.GetUserData(order) == null)
+                    return;
+
+                var pointTypeId = _paymentService.GetPointPaymentType()?.Id;
+                var result = order.Payments.Any(x => x.Type.Id == pointTypeId && x.Status == PaymentStatus.Processed)
+                    ? _purchaseService.Confirm(order)
+                    : _purchaseService.SendOrder(order);
+                _logger.Information("Закрытый заказ {Num}:{Id} передан в SailPlay: {Status}",
+                    order.Number, order.Id, result?.Status);
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, "Не удалось передать закрытый заказ {Num}:{Id} в SailPlay", order.Number, order.Id);
             }
         }
 

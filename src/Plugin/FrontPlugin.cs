@@ -13,6 +13,7 @@ using Server.IikoWaiter.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Resources;
+using System.Threading.Tasks;
 
 namespace Plugin
 {
@@ -52,7 +53,12 @@ namespace Plugin
             builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance().AutoActivate();
 
             builder.RegisterType<OrderSplitService>().As<IOrderSplitService>().SingleInstance();
-            builder.RegisterType<GuestScreenContextService>().As<IGuestScreenContextService>().SingleInstance();
+            builder.RegisterType<GuestScreenContextService>().As<IGuestScreenContextService>().SingleInstance()
+                .AutoActivate()
+                .OnActivated(x => x.Instance.Register());
+
+            // Номенклатура выгружается в SailPlay один раз при старте, не в потоке кассы.
+            builder.RegisterBuildCallback(scope => Task.Run(() => scope.Resolve<ISailPlayBasketService>().SendNomenclature()));
 
             builder.RegisterType<Clients.SailPlay.Services.SailPlayEndpointStateService>()
                 .As<Clients.SailPlay.Interfaces.ISailPlayEndpointStateService>()

@@ -4,6 +4,7 @@ namespace Plugin.App.Services.IikoWaiter
     using System.Collections.Generic;
     using System.Linq;
 
+    using Clients.SailPlay.Enums;
     using Clients.SailPlay.Models;
     using Extensions;
     using Interfaces;
@@ -91,7 +92,7 @@ namespace Plugin.App.Services.IikoWaiter
                 type = Enums.CheckInType.Card;
             }
 
-            if (userData == null)
+            if (userData == null || userData.Status != ResponceStatus.Success)
             {
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
             }
