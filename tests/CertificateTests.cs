@@ -43,7 +43,11 @@ namespace Plugin.Tests
         {
             var (host, order, payment) = OnPayment();
             using var _ = host;
-            Assert.Equal(300m, payment.Sum);
+            var certificates = host.Resolve<ICertificateService>();
+            certificates.ApplyCertificateToOrder(order, certificates.SearchCertificate("111122223333", "123"));
+            certificates.UpdateCertificatePayment(order, host.Front);
+            Assert.Single(certificates.GetOrderCertificates(order));
+            Assert.Equal(300m, order.PaymentList.Single(p => p.Type.Name == "Сертификат").Sum);
             host.Front.AddPaymentByHand(order, host.PaymentType(""), 500);
 
             host.Front.Pay(order);
@@ -65,7 +69,8 @@ namespace Plugin.Tests
             var order = host.Order("101");
 
             Assert.Null(certificates.SearchCertificate("444455556666", "000"));
-            var found = certificates.SearchCertificate("444455556666", "456", forceRequest: true);
+            var found = certificates.SearchCertificate("444455556666", "456");
+            Assert.Null(certificates.SearchCertificate("444455556666", "457"));
             certificates.ApplyCertificateToOrder(order, found);
             certificates.ApplyCertificateToOrder(order, found);
             Assert.Single(certificates.GetAppliedCertificates(order));
@@ -90,10 +95,10 @@ namespace Plugin.Tests
             Assert.Equal((HoldStatus.Released, 300m), (CertificatesStore.GetHolds().Single().Status, Balance("111122223333")));
 
             host.Resolve<ICertificateService>().UpdateCertificatePayment(order, host.Front);
-            var certificatePayment = order.PaymentList.Single(p => p.Type.Name == "Сертификат");
-            Assert.True(host.Front.ProcessPayment(order, certificatePayment));
-            host.Front.GetProcessor("certificate_pay").ReturnPayment(300, order.Id, certificatePayment.Type.Id, certificatePayment.TransactionId,
-                host.Front.PointOfSale, host.Front.Cashier, null, host.Front.ViewManager, null);
+            host.Front.AddPaymentByHand(order, host.PaymentType(""), 500);
+            Assert.True(host.Front.Pay(order));
+            Assert.Equal(0m, Balance("111122223333"));
+            Assert.True(host.Front.ReturnOrder(order));
             Assert.Equal((HoldStatus.Refunded, 300m), (CertificatesStore.GetHolds().Single().Status, Balance("111122223333")));
         }
 

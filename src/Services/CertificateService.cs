@@ -176,9 +176,9 @@ namespace Plugin.App.Services
         {
             var explicitCertificates = GetAppliedCertificates(order) ?? new List<Certificate>();
             var clientCertificates = GetClientCertificates(order) ?? new List<Certificate>();
-            // Client certificates come first, then applied ones. There is no de-duplication by
-            // Code between the two lists.
-            return clientCertificates.Concat(explicitCertificates).ToList();
+            // Client certificates come first, then applied ones; a certificate in both lists (by Id)
+            // is taken once, from the client list.
+            return clientCertificates.Concat(explicitCertificates).GroupBy(x => x.Id).Select(x => x.First()).ToList();
         }
 
         /// <inheritdoc />
@@ -232,9 +232,9 @@ namespace Plugin.App.Services
             // A forced search neither reads nor refreshes the cached entry.
             if (forceRequest) return SearchCertificate(code, cvc);
 
-            // The cache key uses only the code. A failed search is held for 10 ms, as for client
-            // certificates.
-            return _appCache.GetOrAdd($"certificate-{code}",
+            // The cache key uses the code and the CVC. A failed search is held for 10 ms, as for
+            // client certificates.
+            return _appCache.GetOrAdd($"certificate-{code}-{cvc}",
                 entry =>
                 {
                     var certificate = SearchCertificate(code, cvc);
@@ -286,8 +286,8 @@ namespace Plugin.App.Services
             }
 
             // Example: applied certificates of 500, plus client certificates of 300 and 200, give
-            // a total of 1000.
-            return certificates.Sum(x => x.Balance);
+            // a total of 1000. A certificate both applied and the client's (by Id) counts once.
+            return certificates.GroupBy(x => x.Id).Sum(x => x.First().Balance);
         }
 
         /// <summary>

@@ -236,6 +236,21 @@ namespace Resto.Front.Host
             Changed(order);
         }
 
+        /// <summary>
+        /// The cashier returns a closed order: the processor of each processed payment returns it; a refusal is shown
+        /// and stops the return.
+        /// </summary>
+        public bool ReturnOrder(Order order) => Refusable(() =>
+        {
+            foreach (var payment in order.PaymentList.Where(p => p.Status == PaymentStatus.Processed))
+            {
+                GetProcessor(GetPaymentSystemKey(payment.Type))?.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, payment.TransactionId, PointOfSale, Cashier, Printer, ViewManager, new PaymentDataContext(payment));
+                payment.Status = PaymentStatus.Cancelled;
+            }
+            Show($"[order] заказ {order.Number} возвращён");
+            Changed(order);
+        });
+
         /// <summary>Reopens a closed order: its payments are to be processed again.</summary>
         public void Reopen(Order order)
         {
