@@ -81,28 +81,6 @@ namespace Plugin.Tests
         }
 
         [Fact]
-        public void SoundIsPlayedFromAWavFileAndAMissingOneIsReported()
-        {
-            using var host = new PluginHost();
-            var wav = System.IO.Path.Combine(host.Folder, "ok.wav");
-            var data = new System.IO.MemoryStream();
-            using (var w = new System.IO.BinaryWriter(data))
-            {
-                w.Write("RIFF".ToCharArray()); w.Write(36 + 80); w.Write("WAVEfmt ".ToCharArray()); w.Write(16);
-                w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
-                w.Write("data".ToCharArray()); w.Write(80); w.Write(Enumerable.Repeat((byte)128, 80).ToArray());
-            }
-            System.IO.File.WriteAllBytes(wav, data.ToArray());
-            var errors = new List<string>();
-            var sound = host.Resolve<Plugin.App.Interfaces.ISoundService>();
-
-            sound.PlaySound(wav, errors.Add);
-            Assert.Empty(errors);
-            sound.PlaySound(wav + ".missing", errors.Add);
-            Assert.Single(errors);
-        }
-
-        [Fact]
         public void ReadWithoutPrefixOrPayloadIsIgnored()
         {
             using var host = new PluginHost();

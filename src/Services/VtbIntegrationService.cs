@@ -102,12 +102,8 @@ namespace Plugin.App.Services
                     return new LoyaltyStatusResponse { Discount = _orderDiscountService.GetOrderDiscount(order) };
                 }
 
-                return new LoyaltyStatusResponse
-                {
-                    Client = ToClientInfo(userData),
-                    Balance = GetBalance(order, userData),
-                    Discount = _orderDiscountService.GetOrderDiscount(order)
-                };
+                var (client, balance, discount) = GetAnswer(order, userData);
+                return new LoyaltyStatusResponse { Client = client, Balance = balance, Discount = discount };
             }
             catch (Exception e)
             {
@@ -157,12 +153,8 @@ namespace Plugin.App.Services
                 // Заказ перечитывается: лимит баллов и скидка считаются уже с гостем.
                 order = _operationService.GetOrderById(order.Id);
 
-                return new CheckinResponse
-                {
-                    Client = ToClientInfo(userData),
-                    Balance = GetBalance(order, userData),
-                    Discount = _orderDiscountService.GetOrderDiscount(order)
-                };
+                var (client, balance, discount) = GetAnswer(order, userData);
+                return new CheckinResponse { Client = client, Balance = balance, Discount = discount };
             }
             catch (Exception e)
             {
@@ -207,27 +199,28 @@ namespace Plugin.App.Services
         }
 
         /// <summary>
-        /// Данные клиента, если гость получен из SailPlay, иначе null.
+        /// Ответ о госте заказа для состояния лояльности и чекина: данные клиента (null, если гость не получен
+        /// из SailPlay), баланс (подтверждённые баллы и максимум списания для заказа) и скидка заказа.
         /// </summary>
-        private static ClientInfo ToClientInfo(UserData userData)
+        private (ClientInfo Client, BalanceInfo Balance, decimal Discount) GetAnswer(IOrder order, UserData userData)
         {
-            if (userData is null || userData.Status != ResponceStatus.Success)
-                return null;
-
-            return new ClientInfo
+            var client = userData is null || userData.Status != ResponceStatus.Success
+                ? null
+                : new ClientInfo
+                {
+                    Surname = userData.LastName,
+                    Name = userData.FirstName,
+                    Birthday = userData.BirthDate,
+                    Phone = userData.Phone
+                };
+            var balance = new BalanceInfo
             {
-                Surname = userData.LastName,
-                Name = userData.FirstName,
-                Birthday = userData.BirthDate,
-                Phone = userData.Phone
+                Bonus = userData?.Points?.Confirmed ?? 0,
+                MaxToApply = _loyaltySailPlayService.GetPointsMax(order)
             };
-        }
 
-        private BalanceInfo GetBalance(IOrder order, UserData userData) => new BalanceInfo
-        {
-            Bonus = userData?.Points?.Confirmed ?? 0,
-            MaxToApply = _loyaltySailPlayService.GetPointsMax(order)
-        };
+            return (client, balance, _orderDiscountService.GetOrderDiscount(order));
+        }
 
         private ErrorResponse Error(string message) => Error<ErrorResponse>(message);
 

@@ -80,9 +80,9 @@ namespace Plugin.App.Services.SailPlay
                 .Select(x => new SailPlayItem { Sku = x.Sku, Name = x.Name, Quantity = x.Quantity })
                 .ToList();
             var skus = GetProductsBySku(operationService);
-            var missing = items.Where(x => x.Sku == null || !skus.ContainsKey(x.Sku)).ToList();
+            var missing = items.Where(x => !HasProduct(skus, x)).ToList();
 
-            AddProductPositions(operationService, items.Except(missing).ToList(), order);
+            AddProductPositions(operationService, items.Except(missing).ToList(), order, skus);
 
             if (missing.Count > 0)
             {
@@ -101,11 +101,17 @@ namespace Plugin.App.Services.SailPlay
         }
 
         /// <inheritdoc />
-        public void AddProductPositions(IOperationService operationService, List<SailPlayItem> sailPlayItems, IOrder order)
+        public void AddProductPositions(IOperationService operationService, List<SailPlayItem> sailPlayItems, IOrder order) =>
+            AddProductPositions(operationService, sailPlayItems, order, GetProductsBySku(operationService));
+
+        /// <summary>
+        /// Добавляет в заказ позиции, продукт которых есть в словаре артикулов.
+        /// </summary>
+        private void AddProductPositions(IOperationService operationService, List<SailPlayItem> sailPlayItems, IOrder order,
+            Dictionary<string, Resto.Front.Api.Data.Assortment.IProduct> skus)
         {
-            var skus = GetProductsBySku(operationService);
             var session = operationService.CreateEditSession();
-            foreach (var item in sailPlayItems.Where(x => x.Sku != null && skus.ContainsKey(x.Sku)))
+            foreach (var item in sailPlayItems.Where(x => HasProduct(skus, x)))
                 session.AddOrderProductItem(item.Quantity, skus[item.Sku], operationService.GetOrderById(order.Id));
             operationService.SubmitChanges(session, _credentials);
 
@@ -120,5 +126,8 @@ namespace Plugin.App.Services.SailPlay
                 .Where(x => x.Key != null)
                 .ToDictionary(x => x.Key, x => x.First());
         }
+
+        private static bool HasProduct(Dictionary<string, Resto.Front.Api.Data.Assortment.IProduct> skus, SailPlayItem item) =>
+            item.Sku != null && skus.ContainsKey(item.Sku);
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive;
 using Plugin.App.Models.SailPlay;
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using Serilog;
 
 namespace Plugin.App.Wpf.Controls
@@ -13,7 +14,6 @@ namespace Plugin.App.Wpf.Controls
     public class AddProductButtonViewModel : ReactiveObject
     {
         private readonly ILogger _logger;
-        private AddProductItem _product;
 
         public AddProductButtonViewModel(AddProductButton view, ILogger logger)
         {
@@ -25,13 +25,14 @@ namespace Plugin.App.Wpf.Controls
             AddProductCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message));
         }
 
+        /// <summary>
+        /// Кнопка модели. Её WPF-тип в поле модели не даёт загрузчику без WPF (Mono) регистрировать модель,
+        /// конструктор которой принимает кнопку.
+        /// </summary>
         public AddProductButton View { get; }
 
-        public AddProductItem Product
-        {
-            get => _product;
-            set => this.RaiseAndSetIfChanged(ref _product, value);
-        }
+        [Reactive]
+        public AddProductItem Product { get; set; }
 
         public ReactiveCommand<Unit, Unit> AddProductCommand { get; }
 

@@ -14,6 +14,7 @@ using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
@@ -39,9 +40,6 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
     private readonly IViewManager _viewManager;
     private readonly IOrder _order;
     private readonly CompositeDisposable _disposables = new();
-    private string _enteredValue;
-    private string _statusText;
-    private StatusPanelState _state;
 
     public ActionChoiceViewModel(
         ILogger logger,
@@ -91,23 +89,14 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
 
     public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
-    public string EnteredValue
-    {
-        get => _enteredValue;
-        set => this.RaiseAndSetIfChanged(ref _enteredValue, value);
-    }
+    [Reactive]
+    public string EnteredValue { get; set; }
 
-    public string StatusText
-    {
-        get => _statusText;
-        set => this.RaiseAndSetIfChanged(ref _statusText, value);
-    }
+    [Reactive]
+    public string StatusText { get; set; }
 
-    public StatusPanelState State
-    {
-        get => _state;
-        set => this.RaiseAndSetIfChanged(ref _state, value);
-    }
+    [Reactive]
+    public StatusPanelState State { get; set; }
 
     public ReactiveCommand<Unit, bool> FindGuestCommand { get; }
 
@@ -143,7 +132,7 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
         }
 
         _orderUserService.AddUser(_order, userData, type, _operationService, false);
-        Invoke(() => _viewService.ShowOrNavigateToLoyalty(HostScreen, _order, _viewManager, _operationService, new WindowOptions()));
+        Dispatcher.Invoke(() => _viewService.ShowOrNavigateToLoyalty(HostScreen, _order, _viewManager, _operationService, new WindowOptions()));
         return true;
     }
 
@@ -151,7 +140,7 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
     {
         try
         {
-            Invoke(() =>
+            Dispatcher.Invoke(() =>
             {
                 if (_toppenCheckinService.TryHandleAndNavigate(scan, _order, _viewManager, _operationService, HostScreen)) return;
                 if (_quickCheckinService.TryHandleAndNavigate(scan, _order, _viewManager, _operationService, HostScreen)) return;
@@ -166,13 +155,7 @@ public class ActionChoiceViewModel : ReactiveObject, IRoutableViewModel, IDispos
 
     private void Close() => (HostScreen as AppRouterScreen)?.View.Close();
 
-    private void SetStatus(string text, StatusPanelState state) => Invoke(() => (StatusText, State) = (text, state));
-
-    private void Invoke(Action action)
-    {
-        if (Dispatcher is { } dispatcher) dispatcher.Invoke(action);
-        else action();
-    }
+    private void SetStatus(string text, StatusPanelState state) => Dispatcher.Invoke(() => (StatusText, State) = (text, state));
 
     public void Dispose() => _disposables.Dispose();
 }

@@ -9,6 +9,7 @@ using Plugin.App.Models;
 using Plugin.Sdk.Wpf.Controls;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
@@ -28,9 +29,6 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, I
     private readonly IViewManager _viewManager;
     private readonly IOrder _order;
     private readonly WindowOptions _windowOptions;
-    private string _enteredPromocode;
-    private string _promoCodeStatusText;
-    private StatusPanelState _promocodeState;
 
     public AnonymousPromocodeViewModel(
         ILogger logger,
@@ -72,23 +70,14 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, I
 
     public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
-    public string EnteredPromocode
-    {
-        get => _enteredPromocode;
-        set => this.RaiseAndSetIfChanged(ref _enteredPromocode, value);
-    }
+    [Reactive]
+    public string EnteredPromocode { get; set; }
 
-    public string PromoCodeStatusText
-    {
-        get => _promoCodeStatusText;
-        set => this.RaiseAndSetIfChanged(ref _promoCodeStatusText, value);
-    }
+    [Reactive]
+    public string PromoCodeStatusText { get; set; }
 
-    public StatusPanelState PromocodeState
-    {
-        get => _promocodeState;
-        set => this.RaiseAndSetIfChanged(ref _promocodeState, value);
-    }
+    [Reactive]
+    public StatusPanelState PromocodeState { get; set; }
 
     public ReactiveCommand<Unit, Unit> LoadCommand { get; }
 
@@ -104,7 +93,7 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, I
     public void Load()
     {
         var promocode = _promocodeService.GetLastPromocode(_order);
-        Invoke(() =>
+        Dispatcher.Invoke(() =>
         {
             EnteredPromocode = promocode;
             if (!string.IsNullOrEmpty(promocode))
@@ -129,7 +118,7 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, I
             PromocodeStatus.NotAvailable => ("Промокод недоступен", StatusPanelState.Error),
             _ => ("Промокод не был добавлен", StatusPanelState.Error)
         };
-        Invoke(() => (PromoCodeStatusText, PromocodeState) = (text, state));
+        Dispatcher.Invoke(() => (PromoCodeStatusText, PromocodeState) = (text, state));
         _operationService.AddWarningMessage(text);
     }
 
@@ -142,10 +131,4 @@ public class AnonymousPromocodeViewModel : ReactiveObject, IRoutableViewModel, I
     }
 
     private void Close() => (HostScreen as AppRouterScreen)?.View.Close();
-
-    private void Invoke(Action action)
-    {
-        if (Dispatcher is { } dispatcher) dispatcher.Invoke(action);
-        else action();
-    }
 }
