@@ -51,22 +51,8 @@ namespace ReactiveUI.Fody
         /// <summary>The setter's new body: this.RaiseAndSetIfChanged&lt;TObj, TRet&gt;(ref backingField, value, "Name").</summary>
         private void WeaveSetter(TypeDefinition type, PropertyDefinition property, FieldDefinition field, MethodReference raiseAndSet)
         {
-            TypeReference self = type;
-            FieldReference fieldRef = field;
-            if (type.HasGenericParameters)
-            {
-                var instance = new GenericInstanceType(type);
-                foreach (var parameter in type.GenericParameters)
-                {
-                    instance.GenericArguments.Add(parameter);
-                }
-
-                self = instance;
-                fieldRef = new FieldReference(field.Name, field.FieldType, instance);
-            }
-
             var call = new GenericInstanceMethod(raiseAndSet);
-            call.GenericArguments.Add(self);
+            call.GenericArguments.Add(type);
             call.GenericArguments.Add(property.PropertyType);
 
             var body = property.SetMethod.Body;
@@ -76,7 +62,7 @@ namespace ReactiveUI.Fody
             var il = body.GetILProcessor();
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Ldflda, fieldRef);
+            il.Emit(OpCodes.Ldflda, field);
             il.Emit(OpCodes.Ldarg_1);
             il.Emit(OpCodes.Ldstr, property.Name);
             il.Emit(OpCodes.Call, ModuleDefinition.ImportReference(call));

@@ -32,12 +32,8 @@ namespace ReactiveUI
             bool beforeChanged = false,
             bool suppressWarnings = false)
         {
-            if (sender == null)
-                throw new ArgumentNullException(nameof(sender));
-
             var type = sender.GetType();
-            var property = FindDependencyProperty(type, propertyName)
-                ?? throw new ArgumentException($"{type.FullName}.{propertyName} is not a dependency property.", nameof(propertyName));
+            var property = FindDependencyProperty(type, propertyName);
             var descriptor = DependencyPropertyDescriptor.FromProperty(property, type);
 
             return Observable.Create<IObservedChange<object, object>>(observer =>

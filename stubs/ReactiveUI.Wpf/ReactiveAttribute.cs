@@ -1,5 +1,5 @@
-// Stand-in for ReactiveUI.Fody's ReactiveAttribute (not served here). Without the Fody weaver the
-// marked property stays a plain auto-property.
+// Stand-in for ReactiveUI.Fody's ReactiveAttribute (not served here). The weaver stand-in (stubs/ReactiveUI.Fody)
+// makes the marked properties of ReactiveObjects raise change notifications.
 using System;
 
 namespace ReactiveUI.Fody.Helpers

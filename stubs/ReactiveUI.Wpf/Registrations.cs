@@ -19,9 +19,6 @@ namespace ReactiveUI.Wpf
         /// <summary>Registers the WPF parts when WPF is present.</summary>
         public void Register(Action<Func<object>, Type> registerFunction)
         {
-            if (registerFunction == null)
-                throw new ArgumentNullException(nameof(registerFunction));
-
             if (Type.GetType(WpfProbeType, throwOnError: false) == null)
                 return;
 

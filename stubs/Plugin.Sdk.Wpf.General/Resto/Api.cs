@@ -46,10 +46,10 @@ namespace Resto.Front.Api
         /// <summary>Pays the order with its payments through their payment processors and closes it.</summary>
         void PayOrder(IOrder order, bool printCheque, ICredentials credentials);
 
-        /// <summary>Payment types of the front.</summary>
         /// <summary>The discount types of the front.</summary>
         IReadOnlyList<IDiscountType> GetDiscountTypes();
 
+        /// <summary>Payment types of the front.</summary>
         IReadOnlyList<IPaymentType> GetPaymentTypes();
 
         /// <summary>System key of the payment system the type belongs to.</summary>

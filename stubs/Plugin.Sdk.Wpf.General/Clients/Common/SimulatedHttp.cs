@@ -24,9 +24,9 @@ namespace Clients.Common
             Method method,
             string resource,
             TimeSpan timeout,
-            bool online,
-            TimeSpan latency,
-            Func<(HttpStatusCode StatusCode, T Body)> handle)
+            Func<(HttpStatusCode StatusCode, T Body)> handle,
+            bool online = true,
+            TimeSpan latency = default)
         {
             var request = new RestRequest(resource, method) { Timeout = timeout };
             var response = new RestResponse<T>(request)

@@ -24,19 +24,16 @@ namespace Server.IikoWaiter
     /// <item><c>GET /orders/{id}/payment-limits</c> — 200, <see cref="PaymentLimitsResponse"/>.</item>
     /// </list>
     /// <para>Ошибки отдаются телом <c>{"Message":"..."}</c>: <see cref="UserFacingException"/> и неверный запрос
-    /// (id не Guid, тело не JSON-объект) — 400; <see cref="OrderNotFoundException"/> и неизвестный путь — 404;
-    /// другой метод на известном пути — 405; прочие ошибки — 500.</para>
+    /// (id не Guid, тело не JSON-объект) — 400; <see cref="OrderNotFoundException"/> и неизвестные путь или метод — 404;
+    /// прочие ошибки — 500.</para>
     /// </summary>
     public sealed class IikoWaiterServer : IIikoWaiterServer, IDisposable
     {
-        private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(5);
-
         private readonly Func<IIikoWaiterIntegrationService> _integrationServiceFactory;
         private readonly ILogger _logger;
         private readonly object _lock = new object();
 
         private HttpListener _listener;
-        private Thread _loopThread;
         private string _prefix;
 
         /// <summary>
@@ -53,19 +50,7 @@ namespace Server.IikoWaiter
         {
             lock (_lock)
             {
-                if (_listener != null)
-                {
-                    _logger.Warning("[IikoWaiter] Сервер уже запущен на {Prefix}, запуск на {Host}:{Port} пропущен", _prefix, host, port);
-                    return;
-                }
-
-                if (string.IsNullOrWhiteSpace(host) || port <= 0 || port > 65535)
-                {
-                    _logger.Error("[IikoWaiter] Некорректный адрес сервера {Host}:{Port}", host, port);
-                    return;
-                }
-
-                var prefix = $"http://{host.Trim()}:{port}/";
+                var prefix = $"http://{host}:{port}/";
                 var listener = new HttpListener { IgnoreWriteExceptions = true };
 
                 try
@@ -84,12 +69,11 @@ namespace Server.IikoWaiter
 
                 _listener = listener;
                 _prefix = prefix;
-                _loopThread = new Thread(() => Loop(listener))
+                new Thread(() => Loop(listener))
                 {
                     IsBackground = true,
                     Name = "IikoWaiterServer"
-                };
-                _loopThread.Start();
+                }.Start();
 
                 _logger.Information("[IikoWaiter] Сервер запущен на {Prefix}", prefix);
             }
@@ -106,9 +90,7 @@ namespace Server.IikoWaiter
                 }
 
                 var listener = _listener;
-                var thread = _loopThread;
                 _listener = null;
-                _loopThread = null;
 
                 try
                 {
@@ -119,11 +101,6 @@ namespace Server.IikoWaiter
                 catch (Exception ex)
                 {
                     _logger.Warning(ex, "[IikoWaiter] Ошибка при остановке сервера {Prefix}", _prefix);
-                }
-
-                if (thread != null && thread != Thread.CurrentThread && !thread.Join(StopTimeout))
-                {
-                    _logger.Warning("[IikoWaiter] Поток сервера {Prefix} не завершился за {Timeout}", _prefix, StopTimeout);
                 }
 
                 _logger.Information("[IikoWaiter] Сервер на {Prefix} остановлен", _prefix);
@@ -178,16 +155,16 @@ namespace Server.IikoWaiter
             }
             catch (UserFacingException ex)
             {
-                status = TryWriteError(context.Response, 400, ex.Message);
+                status = WriteError(context.Response, 400, ex.Message);
             }
             catch (OrderNotFoundException ex)
             {
-                status = TryWriteError(context.Response, 404, ex.Message);
+                status = WriteError(context.Response, 404, ex.Message);
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "[IikoWaiter] Ошибка обработки запроса {Method} {Path}", method, path);
-                status = TryWriteError(context.Response, 500, "Внутренняя ошибка сервера");
+                status = WriteError(context.Response, 500, "Внутренняя ошибка сервера");
             }
 
             try
@@ -208,23 +185,13 @@ namespace Server.IikoWaiter
         private int Dispatch(HttpListenerRequest request, HttpListenerResponse response)
         {
             var segments = request.Url.AbsolutePath.Trim('/').Split('/');
-            if (segments.Length != 3 || !segments[0].Equals("orders", StringComparison.OrdinalIgnoreCase))
+            var route = segments.Length == 3 && segments[0].Equals("orders", StringComparison.OrdinalIgnoreCase)
+                ? $"{request.HttpMethod.ToUpperInvariant()} {segments[2].ToLowerInvariant()}"
+                : null;
+
+            if (route != "POST checkin" && route != "DELETE checkin" && route != "GET loyalty" && route != "GET payment-limits")
             {
                 return WriteError(response, 404, "Маршрут не найден");
-            }
-
-            var action = segments[2].ToLowerInvariant();
-            var method = request.HttpMethod.ToUpperInvariant();
-
-            if (action != "checkin" && action != "loyalty" && action != "payment-limits")
-            {
-                return WriteError(response, 404, "Маршрут не найден");
-            }
-
-            var allowed = action == "checkin" ? method == "POST" || method == "DELETE" : method == "GET";
-            if (!allowed)
-            {
-                return WriteError(response, 405, "Метод не поддерживается");
             }
 
             if (!Guid.TryParse(Uri.UnescapeDataString(segments[1]), out var orderId))
@@ -234,9 +201,9 @@ namespace Server.IikoWaiter
 
             var service = _integrationServiceFactory();
 
-            switch (action)
+            switch (route)
             {
-                case "checkin" when method == "POST":
+                case "POST checkin":
                     var checkinRequest = ReadBody<CheckinRequest>(request);
                     if (checkinRequest == null)
                     {
@@ -245,12 +212,12 @@ namespace Server.IikoWaiter
 
                     return WriteJson(response, 200, service.CheckIn(orderId, checkinRequest));
 
-                case "checkin":
+                case "DELETE checkin":
                     service.CancelCheckIn(orderId);
                     response.StatusCode = 204;
                     return 204;
 
-                case "loyalty":
+                case "GET loyalty":
                     return WriteJson(response, 200, service.GetLoyalty(orderId));
 
                 default:
@@ -282,22 +249,6 @@ namespace Server.IikoWaiter
             {
                 _logger.Warning("[IikoWaiter] Тело запроса не разобрано: {ErMsg}", ex.Message);
                 return null;
-            }
-        }
-
-        /// <summary>
-        /// Writes an error answer; a client that has gone away only gets logged.
-        /// </summary>
-        private int TryWriteError(HttpListenerResponse response, int status, string message)
-        {
-            try
-            {
-                return WriteError(response, status, message);
-            }
-            catch (Exception ex)
-            {
-                _logger.Debug(ex, "[IikoWaiter] Не удалось отправить ответ {Status}", status);
-                return status;
             }
         }
 

@@ -28,7 +28,7 @@ namespace Server.IikoWaiter.Interfaces
     /// </summary>
     public interface IIikoWaiterServer
     {
-        /// <summary>Запускает сервер на адресе http://host:port/; если он уже запущен, ничего не делает.</summary>
+        /// <summary>Запускает сервер на адресе http://host:port/.</summary>
         void Start(string host, int port);
 
         /// <summary>Останавливает сервер; если он не запущен, ничего не делает.</summary>

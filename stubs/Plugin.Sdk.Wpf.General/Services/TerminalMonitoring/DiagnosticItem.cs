@@ -6,13 +6,5 @@ namespace TerminalMonitoring.Sdk.Models
     /// </summary>
     public class DiagnosticItem
     {
-        /// <summary>Название показателя.</summary>
-        public string Name { get; set; }
-
-        /// <summary>Значение показателя.</summary>
-        public string Value { get; set; }
-
-        /// <summary>Показатель в норме.</summary>
-        public bool IsOk { get; set; }
     }
 }

@@ -10,8 +10,5 @@ namespace Awesome.Worker.Base
     {
         /// <summary>Запускает выполнение по интервалу.</summary>
         void Start();
-
-        /// <summary>Останавливает выполнение.</summary>
-        void Stop();
     }
 }

@@ -57,8 +57,5 @@ namespace YandexPay.Sdk.Interfaces
 
         /// <summary>Копия данных сессии заказа или null.</summary>
         YPayData GetSession(Guid orderId);
-
-        /// <summary>Завершает сессию заказа; false, если её не было.</summary>
-        bool CloseSession(Guid orderId);
     }
 }

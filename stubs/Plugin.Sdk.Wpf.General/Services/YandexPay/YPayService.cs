@@ -26,7 +26,7 @@ namespace YandexPay.Sdk.Services
     public sealed class YPayService : IYPayService
     {
         /// <summary>Системный ключ типа оплаты Яндекс Пэй.</summary>
-        internal const string PaymentSystemKey = "YandexPay_QuickPayment";
+        private const string PaymentSystemKey = "YandexPay_QuickPayment";
 
         private readonly ConcurrentDictionary<Guid, YPayData> _sessions = new ConcurrentDictionary<Guid, YPayData>();
         private readonly IReadOnlyList<IStringTransformer> _transformers;
@@ -47,25 +47,15 @@ namespace YandexPay.Sdk.Services
             ICredentials credentials,
             ILogger logger)
         {
-            _transformers = (transformers ?? Enumerable.Empty<IStringTransformer>()).ToList();
-            _externalLoyaltyValidation = externalLoyaltyValidation ?? throw new ArgumentNullException(nameof(externalLoyaltyValidation));
-            _credentials = credentials ?? throw new ArgumentNullException(nameof(credentials));
-            _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            _transformers = transformers.ToList();
+            _externalLoyaltyValidation = externalLoyaltyValidation;
+            _credentials = credentials;
+            _logger = logger;
         }
 
         /// <inheritdoc />
         public bool StartSession(YPayData data, IOperationService operationService, bool isSilent)
         {
-            if (data == null)
-            {
-                throw new ArgumentNullException(nameof(data));
-            }
-
-            if (operationService == null)
-            {
-                throw new ArgumentNullException(nameof(operationService));
-            }
-
             var payload = Transform(data.CpqrPayload);
 
             if (!IsYaqrPayload(payload))
@@ -107,11 +97,6 @@ namespace YandexPay.Sdk.Services
         /// <inheritdoc />
         public bool StartSession(IOrder order, string cpqrPayload, IOperationService operationService, bool isShowNotificationBeforeAddPayment, bool isAddPaymentAutomatically)
         {
-            if (order == null)
-            {
-                throw new ArgumentNullException(nameof(order));
-            }
-
             var data = new YPayData
             {
                 OrderId = order.Id,
@@ -127,16 +112,6 @@ namespace YandexPay.Sdk.Services
         /// <inheritdoc />
         public bool AddYPaymentItem(IOrder order, IOperationService operationService)
         {
-            if (order == null)
-            {
-                throw new ArgumentNullException(nameof(order));
-            }
-
-            if (operationService == null)
-            {
-                throw new ArgumentNullException(nameof(operationService));
-            }
-
             if (!_sessions.TryGetValue(order.Id, out var session))
             {
                 _logger.Warning("[YandexPay] Нет сессии оплаты для заказа {Num}:{OrderId}", order.Number, order.Id);
@@ -223,18 +198,6 @@ namespace YandexPay.Sdk.Services
                 IsShowNotificationBeforeAddPayment = session.IsShowNotificationBeforeAddPayment,
                 IsAddPaymentAutomatically = session.IsAddPaymentAutomatically
             };
-        }
-
-        /// <inheritdoc />
-        public bool CloseSession(Guid orderId)
-        {
-            if (!_sessions.TryRemove(orderId, out _))
-            {
-                return false;
-            }
-
-            _logger.Information("[YandexPay] Сессия оплаты заказа {OrderId} завершена", orderId);
-            return true;
         }
 
         private string Transform(string payload)

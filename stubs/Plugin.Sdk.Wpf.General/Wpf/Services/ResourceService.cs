@@ -1,5 +1,4 @@
 // Stand-in for the maker's plugin SDK (outside code): the light and dark themes of the plugin views.
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -31,9 +30,6 @@ public class ResourceService
     /// <summary>Puts the theme's brushes and styles into the given resources, replacing earlier ones.</summary>
     public void SetTheme(ResourceDictionary resources)
     {
-        if (resources == null)
-            throw new ArgumentNullException(nameof(resources));
-
         var dark = DarkMode;
         var text = Frozen(dark ? Color.FromRgb(0xF2, 0xF2, 0xF2) : Color.FromRgb(0x21, 0x21, 0x21));
         var buttonBackground = Frozen(dark ? Color.FromRgb(0x3A, 0x3A, 0x3A) : Color.FromRgb(0xF0, 0xF0, 0xF0));

@@ -29,7 +29,7 @@ namespace Clients.Certificates.Clients
         public RestResponse<CertificateHoldInfo> CreateHold(List<string> certificates, decimal sum, string orderId,
             string groupId, string groupName)
             => Send(Method.Post, $"holds/{orderId}",
-                () => CertificatesStore.CreateHold(certificates, sum, orderId, groupId, groupName));
+                () => CertificatesStore.CreateHold(certificates, sum, orderId));
 
         /// <inheritdoc />
         public RestResponse<CertificateHoldInfo> Release(string orderId)
@@ -37,7 +37,7 @@ namespace Clients.Certificates.Clients
 
         /// <inheritdoc />
         public RestResponse<CertificateHoldInfo> Capture(string orderId, string groupId, string groupName)
-            => Send(Method.Post, $"holds/{orderId}/capture", () => CertificatesStore.Capture(orderId, groupId, groupName));
+            => Send(Method.Post, $"holds/{orderId}/capture", () => CertificatesStore.Capture(orderId));
 
         /// <inheritdoc />
         public RestResponse<CertificateHoldInfo> Refund(string orderId)
@@ -45,7 +45,6 @@ namespace Clients.Certificates.Clients
 
         private static RestResponse<T> Send<T>(Method method, string resource,
             Func<(System.Net.HttpStatusCode, T)> handle)
-            => SimulatedHttp.Send(BaseUri, method, resource, RequestTimeout, CertificatesStore.Online,
-                CertificatesStore.Latency, handle);
+            => SimulatedHttp.Send(BaseUri, method, resource, RequestTimeout, handle, CertificatesStore.Online);
     }
 }

@@ -57,18 +57,6 @@ namespace Clients.Certificates.Models
         /// <summary>Id заказа.</summary>
         public string OrderId { get; set; }
 
-        /// <summary>Id группы терминалов, создавшей холд.</summary>
-        public string GroupId { get; set; }
-
-        /// <summary>Название группы терминалов, создавшей холд.</summary>
-        public string GroupName { get; set; }
-
-        /// <summary>Id группы терминалов, подтвердившей списание.</summary>
-        public string CaptureGroupId { get; set; }
-
-        /// <summary>Название группы терминалов, подтвердившей списание.</summary>
-        public string CaptureGroupName { get; set; }
-
         /// <summary>Состояние холда.</summary>
         public HoldStatus? Status { get; set; }
 

@@ -41,9 +41,6 @@ namespace Clients.Certificates.Services
         /// <summary>Сервис доступен; false — запросы уходят без ответа (статус 0).</summary>
         public static bool Online { get; set; } = true;
 
-        /// <summary>Время ответа сервиса; дольше таймаута клиента — таймаут.</summary>
-        public static TimeSpan Latency { get; set; } = TimeSpan.Zero;
-
         /// <summary>
         /// Добавляет сертификаты (номер и телефон сохраняются только цифрами).
         /// </summary>
@@ -66,7 +63,7 @@ namespace Clients.Certificates.Services
         }
 
         /// <summary>
-        /// Очищает сертификаты и холды, сервис снова доступен без задержки.
+        /// Очищает сертификаты и холды, сервис снова доступен.
         /// </summary>
         public static void Reset()
         {
@@ -75,7 +72,6 @@ namespace Clients.Certificates.Services
                 Certificates.Clear();
                 Holds.Clear();
                 Online = true;
-                Latency = TimeSpan.Zero;
             }
         }
 
@@ -122,8 +118,7 @@ namespace Clients.Certificates.Services
             }
         }
 
-        internal static (HttpStatusCode, CertificateHoldInfo) CreateHold(List<string> certificateIds, decimal sum,
-            string orderId, string groupId, string groupName)
+        internal static (HttpStatusCode, CertificateHoldInfo) CreateHold(List<string> certificateIds, decimal sum, string orderId)
         {
             lock (Sync)
             {
@@ -149,8 +144,6 @@ namespace Clients.Certificates.Services
                 var hold = new CertificateHoldInfo
                 {
                     OrderId = orderId,
-                    GroupId = groupId,
-                    GroupName = groupName,
                     Status = HoldStatus.Held,
                     Amount = sum
                 };
@@ -175,18 +168,14 @@ namespace Clients.Certificates.Services
         internal static (HttpStatusCode, CertificateHoldInfo) Release(string orderId)
             => Change(orderId, new[] { HoldStatus.Held }, HoldStatus.Released, hold => ReturnParts(hold));
 
-        internal static (HttpStatusCode, CertificateHoldInfo) Capture(string orderId, string groupId, string groupName)
-            => Change(orderId, new[] { HoldStatus.Held }, HoldStatus.Captured, hold =>
-            {
-                hold.CaptureGroupId = groupId;
-                hold.CaptureGroupName = groupName;
-            });
+        internal static (HttpStatusCode, CertificateHoldInfo) Capture(string orderId)
+            => Change(orderId, new[] { HoldStatus.Held }, HoldStatus.Captured);
 
         internal static (HttpStatusCode, CertificateHoldInfo) Refund(string orderId)
             => Change(orderId, new[] { HoldStatus.Held, HoldStatus.Captured }, HoldStatus.Refunded, hold => ReturnParts(hold));
 
         private static (HttpStatusCode, CertificateHoldInfo) Change(string orderId, HoldStatus[] allowed,
-            HoldStatus target, Action<CertificateHoldInfo> apply)
+            HoldStatus target, Action<CertificateHoldInfo> apply = null)
         {
             lock (Sync)
             {
@@ -196,7 +185,7 @@ namespace Clients.Certificates.Services
                 if (!allowed.Contains(hold.Status.GetValueOrDefault()))
                     return Error(HttpStatusCode.Conflict, orderId, $"Холд заказа {orderId} уже в состоянии {hold.Status}");
 
-                apply(hold);
+                apply?.Invoke(hold);
                 hold.Status = target;
                 return (HttpStatusCode.OK, Copy(hold));
             }
@@ -225,10 +214,6 @@ namespace Clients.Certificates.Services
         private static CertificateHoldInfo Copy(CertificateHoldInfo hold) => new CertificateHoldInfo
         {
             OrderId = hold.OrderId,
-            GroupId = hold.GroupId,
-            GroupName = hold.GroupName,
-            CaptureGroupId = hold.CaptureGroupId,
-            CaptureGroupName = hold.CaptureGroupName,
             Status = hold.Status,
             Amount = hold.Amount,
             Parts = hold.Parts.Select(p => new CertificateHoldPart { CertificateId = p.CertificateId, Amount = p.Amount }).ToList(),

@@ -23,8 +23,7 @@ namespace Clients.Payload.Client
             return Task.Run(() =>
             {
                 var response = SimulatedHttp.Send(BaseUri, Method.Get, $"payloads/{Uri.EscapeDataString(key ?? string.Empty)}",
-                    SimulatedHttp.Timeout(timeoutSeconds, 10), PayloadStore.Online, PayloadStore.Latency,
-                    () => PayloadStore.Get(key));
+                    SimulatedHttp.Timeout(timeoutSeconds, 10), () => PayloadStore.Get(key));
 
                 return response.StatusCode == HttpStatusCode.OK ? response.Data : null;
             });

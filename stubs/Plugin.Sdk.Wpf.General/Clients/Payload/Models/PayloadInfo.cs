@@ -8,9 +8,6 @@ namespace Clients.Payload.Models
     /// </summary>
     public class PayloadInfo
     {
-        /// <summary>Ключ.</summary>
-        public string Key { get; set; }
-
         /// <summary>Сохранённый JSON.</summary>
         public JToken Payload { get; set; }
     }

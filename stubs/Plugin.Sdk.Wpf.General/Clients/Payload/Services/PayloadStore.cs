@@ -1,5 +1,4 @@
 // Stand-in for the payload service (outside code): in-memory JSON payloads stored under keys.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -28,12 +27,6 @@ namespace Clients.Payload.Services
         private static readonly object Sync = new object();
         private static readonly Dictionary<string, JToken> Payloads = new Dictionary<string, JToken>();
 
-        /// <summary>Сервис доступен; false — запросы уходят без ответа (статус 0).</summary>
-        public static bool Online { get; set; } = true;
-
-        /// <summary>Время ответа сервиса; дольше таймаута запроса — таймаут.</summary>
-        public static TimeSpan Latency { get; set; } = TimeSpan.Zero;
-
         /// <summary>Добавляет пэйлоады (тот же ключ перезаписывается).</summary>
         public static void Seed(IEnumerable<PayloadRecord> payloads)
         {
@@ -48,15 +41,11 @@ namespace Clients.Payload.Services
                 Payloads[key] = payload?.DeepClone();
         }
 
-        /// <summary>Очищает пэйлоады, сервис снова доступен без задержки.</summary>
+        /// <summary>Очищает пэйлоады.</summary>
         public static void Reset()
         {
             lock (Sync)
-            {
                 Payloads.Clear();
-                Online = true;
-                Latency = TimeSpan.Zero;
-            }
         }
 
         internal static (HttpStatusCode, PayloadInfo) Get(string key)
@@ -66,7 +55,7 @@ namespace Clients.Payload.Services
                 if (key == null || !Payloads.TryGetValue(key, out var payload))
                     return (HttpStatusCode.NotFound, null);
 
-                return (HttpStatusCode.OK, new PayloadInfo { Key = key, Payload = payload?.DeepClone() });
+                return (HttpStatusCode.OK, new PayloadInfo { Payload = payload?.DeepClone() });
             }
         }
     }

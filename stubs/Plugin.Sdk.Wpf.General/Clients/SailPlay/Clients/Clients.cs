@@ -25,7 +25,7 @@ namespace Clients.SailPlay.Clients
         /// <summary>Запрос к хранилищу SailPlay как к HTTP API.</summary>
         protected RestResponse<T> Send<T>(Method method, string resource, Func<T> handle, int? timeoutSeconds = null)
             => SimulatedHttp.Send(BaseUri, method, resource, SimulatedHttp.Timeout(timeoutSeconds ?? _config.TimeoutSeconds, 10),
-                SailPlayStore.Online, SailPlayStore.Latency, () => (System.Net.HttpStatusCode.OK, handle()));
+                () => (System.Net.HttpStatusCode.OK, handle()), SailPlayStore.Online, SailPlayStore.Latency);
 
         /// <summary>Тип и значение идентификатора гостя.</summary>
         protected static (UserIdParam? Type, string Value) User(KeyValuePair<UserIdParam, object> user) => RequestValues.ReadUser(user);
@@ -132,8 +132,8 @@ namespace Clients.SailPlay.Clients
         public BasketClient(SailPlayConfig config) : base(config) { }
 
         /// <inheritdoc />
-        public RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user, int? timeoutSeconds = null)
-            => Send(Method.Post, "basket/calc/", () => SailPlayStore.Calc(CalcRequestContent.FromParameters(parameters, user)), timeoutSeconds);
+        public RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user)
+            => Send(Method.Post, "basket/calc/", () => SailPlayStore.Calc(CalcRequestContent.FromParameters(parameters, user)));
 
         /// <inheritdoc />
         public RestResponse<BaseSailPlayResponceContent> AddCategories(List<BasketCategory> categories)

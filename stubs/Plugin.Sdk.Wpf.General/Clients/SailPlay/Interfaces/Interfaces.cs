@@ -64,7 +64,7 @@ namespace Clients.SailPlay.Interfaces
     public interface IBasketClient
     {
         /// <summary>Расчёт корзины для гостя.</summary>
-        RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user, int? timeoutSeconds = null);
+        RestResponse<CalcData> Calc(Dictionary<CalcParam, object> parameters, KeyValuePair<UserIdParam, object> user);
 
         /// <summary>Добавление или обновление категорий каталога (по артикулу).</summary>
         RestResponse<BaseSailPlayResponceContent> AddCategories(List<BasketCategory> categories);

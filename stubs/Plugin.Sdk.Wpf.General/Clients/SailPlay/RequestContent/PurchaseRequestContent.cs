@@ -1,6 +1,5 @@
 // Stand-in for the SailPlay API client (outside code): body of a purchase create/edit request.
 using System.Collections.Generic;
-using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -10,23 +9,11 @@ namespace Clients.SailPlay.RequestContent
     /// <summary>
     /// Тело запроса создания или изменения покупки.
     /// </summary>
-    public class PurchaseRequestContent
+    public class PurchaseRequestContent : CartRequestContent
     {
         /// <summary>Номер заказа.</summary>
         [JsonProperty("order_num")]
         public string OrderNum { get; set; }
-
-        /// <summary>Позиции корзины.</summary>
-        [JsonProperty("cart")]
-        public List<Product> Positions { get; set; } = new List<Product>();
-
-        /// <summary>Промокоды.</summary>
-        [JsonProperty("promo_codes")]
-        public List<string> PromoCodes { get; set; } = new List<string>();
-
-        /// <summary>Баллы к списанию.</summary>
-        [JsonProperty("points")]
-        public decimal Points { get; set; }
 
         /// <summary>Состояние: 1 — подтверждена, 0 — не подтверждена.</summary>
         [JsonProperty("state")]
@@ -36,33 +23,19 @@ namespace Clients.SailPlay.RequestContent
         [JsonProperty("attributes", NullValueHandling = NullValueHandling.Ignore)]
         public JToken Attributes { get; set; }
 
-        /// <summary>Способ указать гостя; null — покупка без гостя.</summary>
-        [JsonProperty("user_id_type", NullValueHandling = NullValueHandling.Ignore)]
-        public UserIdParam? UserIdType { get; set; }
-
-        /// <summary>Телефон или карта гостя.</summary>
-        [JsonProperty("user_id", NullValueHandling = NullValueHandling.Ignore)]
-        public string UserIdValue { get; set; }
-
         /// <summary>
-        /// Собирает тело из параметров запроса. State по умолчанию 1 (подтверждена).
+        /// Собирает тело из параметров запроса; баллы — из <see cref="CreatePurchaseParam.Payload"/>. State по умолчанию 1 (подтверждена).
         /// </summary>
         public static PurchaseRequestContent FromParameters(
             IReadOnlyDictionary<CreatePurchaseParam, object> parameters,
             KeyValuePair<UserIdParam, object> user)
         {
-            var (type, value) = RequestValues.ReadUser(user);
-            return new PurchaseRequestContent
-            {
-                OrderNum = RequestValues.ReadString(RequestValues.Get(parameters, CreatePurchaseParam.Id)),
-                Positions = RequestValues.ReadCart(RequestValues.Get(parameters, CreatePurchaseParam.Cart)),
-                PromoCodes = RequestValues.ReadStrings(RequestValues.Get(parameters, CreatePurchaseParam.PromoCodes)),
-                Points = RequestValues.ReadDecimal(RequestValues.Get(parameters, CreatePurchaseParam.Payload)) ?? 0m,
-                State = (int)(RequestValues.ReadDecimal(RequestValues.Get(parameters, CreatePurchaseParam.State)) ?? 1m),
-                Attributes = RequestValues.ReadJson(RequestValues.Get(parameters, CreatePurchaseParam.ClosedOrderAttributes)),
-                UserIdType = type,
-                UserIdValue = value
-            };
+            var content = FromParameters<PurchaseRequestContent, CreatePurchaseParam>(
+                parameters, CreatePurchaseParam.Cart, CreatePurchaseParam.PromoCodes, CreatePurchaseParam.Payload, user);
+            content.OrderNum = RequestValues.ReadString(RequestValues.Get(parameters, CreatePurchaseParam.Id));
+            content.State = (int)(RequestValues.ReadDecimal(RequestValues.Get(parameters, CreatePurchaseParam.State)) ?? 1m);
+            content.Attributes = RequestValues.ReadJson(RequestValues.Get(parameters, CreatePurchaseParam.ClosedOrderAttributes));
+            return content;
         }
     }
 }

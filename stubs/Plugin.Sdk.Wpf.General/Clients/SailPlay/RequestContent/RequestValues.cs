@@ -1,6 +1,5 @@
 // Stand-in for the SailPlay API client (outside code): reads the loosely typed request parameters the plugin passes.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -15,69 +14,28 @@ namespace Clients.SailPlay.RequestContent
     /// </summary>
     internal static class RequestValues
     {
-        /// <summary>
-        /// Корзина: словарь «номер позиции — товар», список товаров (номер берётся из Id) или JSON.
-        /// </summary>
+        /// <summary>Корзина: словарь «номер позиции — товар»; нет значения — пустая.</summary>
         public static List<Product> ReadCart(object value)
-        {
-            switch (value)
-            {
-                case null:
-                    return new List<Product>();
-                case IEnumerable<KeyValuePair<int, Product>> pairs:
-                    return pairs.Where(x => x.Value != null).Select(x => Copy(x.Value, x.Key)).ToList();
-                case IEnumerable<Product> products:
-                    return products.Where(x => x != null).Select(x => Copy(x, x.Id)).ToList();
-                default:
-                    var token = value as JToken ?? JToken.FromObject(value);
-                    if (token is JArray)
-                        return token.ToObject<List<Product>>() ?? new List<Product>();
-                    return (token.ToObject<Dictionary<int, Product>>() ?? new Dictionary<int, Product>())
-                        .Select(x => Copy(x.Value, x.Key)).ToList();
-            }
-        }
+            => value is IEnumerable<KeyValuePair<int, Product>> pairs
+                ? pairs.Select(x => Copy(x.Value, x.Key)).ToList()
+                : new List<Product>();
 
-        /// <summary>Промокоды: строка, массив или список строк; пустые отбрасываются.</summary>
+        /// <summary>Промокоды: массив или список строк; пустые отбрасываются.</summary>
         public static List<string> ReadStrings(object value)
-        {
-            IEnumerable<string> items = value switch
-            {
-                null => Enumerable.Empty<string>(),
-                string single => new[] { single },
-                IEnumerable<string> strings => strings,
-                JToken token => token.Type == JTokenType.Array ? token.Values<string>() : new[] { token.ToString() },
-                IEnumerable objects => objects.Cast<object>().Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)),
-                _ => new[] { Convert.ToString(value, CultureInfo.InvariantCulture) }
-            };
-
-            return items.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList();
-        }
+            => (value as IEnumerable<string> ?? Enumerable.Empty<string>())
+                .Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList();
 
         /// <summary>Число; null, если значения нет.</summary>
         public static decimal? ReadDecimal(object value)
-        {
-            if (value == null) return null;
-            if (value is JToken token) return token.ToObject<decimal?>();
-            return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-        }
+            => value == null ? null : Convert.ToDecimal(value, CultureInfo.InvariantCulture);
 
         /// <summary>Строка; null, если значения нет.</summary>
         public static string ReadString(object value)
             => value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim();
 
-        /// <summary>Любой объект как JSON; если объект не сериализуется, его текст.</summary>
+        /// <summary>Объект как JSON; null, если значения нет.</summary>
         public static JToken ReadJson(object value)
-        {
-            if (value == null) return null;
-            try
-            {
-                return value as JToken ?? JToken.FromObject(value);
-            }
-            catch (Exception)
-            {
-                return new JValue(value.ToString());
-            }
-        }
+            => value == null ? null : JToken.FromObject(value);
 
         /// <summary>Значение параметра словаря или null.</summary>
         public static object Get<TKey>(IReadOnlyDictionary<TKey, object> parameters, TKey key)

@@ -119,12 +119,6 @@ namespace Clients.SailPlay.Services
         /// <summary>Id гостя; null — покупка без гостя.</summary>
         public int? GuestId { get; set; }
 
-        /// <summary>При заполнении: телефон гостя, если GuestId не задан.</summary>
-        public string GuestPhone { get; set; }
-
-        /// <summary>При заполнении: карта гостя, если GuestId и телефон не заданы.</summary>
-        public string GuestCard { get; set; }
-
         /// <summary>Состояние: 1 — подтверждена, 0 — не подтверждена.</summary>
         public int State { get; set; } = 1;
 

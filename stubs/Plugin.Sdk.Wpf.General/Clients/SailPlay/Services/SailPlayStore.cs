@@ -73,8 +73,6 @@ namespace Clients.SailPlay.Services
                 foreach (var purchase in seed.Purchases)
                 {
                     purchase.Id = purchase.Id > 0 ? purchase.Id : ++_lastId;
-                    purchase.GuestId ??= (FindGuest(UserIdParam.Phone, purchase.GuestPhone)
-                                          ?? FindGuest(UserIdParam.CardNumber, purchase.GuestCard))?.Id;
                     foreach (var position in purchase.Positions.Where(x => x.NewPrice == 0 && x.DiscountPoints == 0))
                         position.NewPrice = position.Price;
                     Purchases.Add(purchase);
