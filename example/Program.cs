@@ -106,16 +106,38 @@ namespace Example
                     front.ProcessPayment(order, order.PaymentList[int.Parse(args[0]) - 1]);
                     PrintOrder(front, loader, order);
                     break;
+                case "return":
+                    front.ReturnOrder(order);
+                    PrintOrder(front, loader, order);
+                    break;
+                case "certificate":
+                    // As the certificate screen adds a certificate: found by code and CVC, applied, payment on.
+                    var certificates = loader.Container.Resolve<ICertificateService>();
+                    var certificate = certificates.SearchCertificate(args[0], args[1]);
+                    if (certificate == null)
+                    {
+                        Console.WriteLine($"[certificates] сертификат {args[0]} не найден");
+                        break;
+                    }
+                    certificates.ApplyCertificateToOrder(order, certificate);
+                    certificates.EnableCertificatePayment(order);
+                    PrintOrder(front, loader, order);
+                    break;
+                case "balance":
+                    var record = CertificatesStore.GetCertificates().Single(c => c.Code == rest);
+                    Console.WriteLine($"[certificates] сертификат {record.Code}: баланс {record.Balance}; "
+                                      + string.Join(", ", CertificatesStore.GetHolds().Where(h => h.Parts.Any(p => p.CertificateId == record.Id)).Select(h => $"холд {h.Amount} {h.Status}")));
+                    break;
                 case "reopen":
                     front.Reopen(order);
                     PrintOrder(front, loader, order);
                     break;
                 case "purchase":
-                    var purchase = SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
-                    Console.WriteLine(purchase.Purchase == null
+                    var purchase = SailPlayStore.FindPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
+                    Console.WriteLine(purchase == null
                         ? $"[sailplay] покупки заказа {order.Number} нет"
-                        : $"[sailplay] покупка {purchase.Purchase.OrderNum}: состояние {purchase.Purchase.State}, списано {purchase.Purchase.PointsSpent}, начислено {purchase.Purchase.PointsEarned}, "
-                          + string.Join(", ", purchase.Cart.Positions.Select(p => $"{p.Sku} x{p.Quantity} {p.NewPrice}")));
+                        : $"[sailplay] покупка {purchase.OrderNum}: состояние {purchase.State}, списано {purchase.PointsSpent}, начислено {purchase.PointsEarned}, "
+                          + string.Join(", ", purchase.Positions.Select(p => $"{p.Sku} x{p.Quantity} {p.NewPrice}")));
                     break;
                 case "pay":
                     front.Pay(order);

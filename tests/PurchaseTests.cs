@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Clients.SailPlay.Enums;
-using Clients.SailPlay.ResponceContent;
 using Clients.SailPlay.Services;
 using Plugin.App.Extensions;
 using Plugin.App.Helpers;
@@ -29,8 +28,8 @@ namespace Plugin.Tests
             return (host, order);
         }
 
-        private static PurchaseResponceContent Purchase(Order order) =>
-            SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
+        private static SailPlayPurchase Purchase(Order order) =>
+            SailPlayStore.FindPurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
 
         [Fact]
         public void PayingWithPointsSendsAnUnconfirmedPurchaseThatClosingConfirms()
@@ -41,20 +40,20 @@ namespace Plugin.Tests
             Assert.True(host.Front.ProcessPayment(order, order.PaymentList.Single(p => p.Type.Name == "SailPlay")));
 
             var purchase = Purchase(order);
-            Assert.Equal((0, 300m), (purchase.Purchase.State, purchase.Purchase.PointsSpent));
-            Assert.Equal(new[] { "101", "102" }, purchase.Cart.Positions.Select(p => p.Sku));
+            Assert.Equal((0, 300m), (purchase.State, purchase.PointsSpent));
+            Assert.Equal(new[] { "101", "102" }, purchase.Positions.Select(p => p.Sku));
             Assert.Equal(200m, _guest.PointsConfirmed);
             Assert.False(_guest.IsCheckedIn);
 
             host.Front.Pay(order);
-            Assert.Equal((1, 300m), (Purchase(order).Purchase.State, Purchase(order).Purchase.PointsSpent));
+            Assert.Equal((1, 300m), (Purchase(order).State, Purchase(order).PointsSpent));
             var confirmed = _guest.PointsConfirmed;
             Assert.True(confirmed > 200m);
 
             host.Front.Reopen(order);
             host.Front.Pay(order);
             Assert.Equal(OrderStatus.Closed, order.Status);
-            Assert.Equal(1, Purchase(order).Purchase.State);
+            Assert.Equal(1, Purchase(order).State);
             Assert.Equal(confirmed, _guest.PointsConfirmed);
             Assert.Contains(host.Lines, l => l.StartsWith("[order] заказ 1 оплачен"));
         }
@@ -72,10 +71,10 @@ namespace Plugin.Tests
             host.Front.Pay(order);
             host.Front.Pay(anonymous);
 
-            var purchase = Purchase(order).Purchase;
+            var purchase = Purchase(order);
             Assert.Equal((1, 0m, 40m), (purchase.State, purchase.PointsSpent, purchase.PointsEarned));
             Assert.Equal(540m, _guest.PointsConfirmed);
-            Assert.False(Purchase(anonymous).Status == ResponceStatus.Ok);
+            Assert.Null(Purchase(anonymous));
         }
 
         [Fact]
@@ -99,7 +98,7 @@ namespace Plugin.Tests
             {
                 host.Front.Pay(order);
                 Assert.Equal(OrderStatus.Closed, order.Status);
-                Assert.False(Purchase(order).Status == ResponceStatus.Ok);
+                Assert.Null(Purchase(order));
             }
 
             (host, order) = WithPoints();
@@ -108,7 +107,7 @@ namespace Plugin.Tests
                 order.SetParentId(System.Guid.NewGuid(), host.Resolve<IExternalDataService>());
                 host.Front.Pay(order);
                 Assert.Equal(OrderStatus.Closed, order.Status);
-                Assert.False(Purchase(order).Status == ResponceStatus.Ok);
+                Assert.Null(Purchase(order));
             }
         }
 
@@ -131,10 +130,10 @@ namespace Plugin.Tests
             var points = order.PaymentList.Single(p => p.Type.Name == "SailPlay");
 
             Assert.True(host.Front.ProcessPayment(order, points));
-            Assert.True(Purchase(order).Status == ResponceStatus.Ok);
+            Assert.NotNull(Purchase(order));
 
             host.Front.DeletePaymentItem(points, order, host.Front.Credentials);
-            Assert.False(Purchase(order).Status == ResponceStatus.Ok);
+            Assert.Null(Purchase(order));
             Assert.Equal(500m, _guest.PointsConfirmed);
         }
 

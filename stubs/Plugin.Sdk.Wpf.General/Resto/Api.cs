@@ -167,8 +167,6 @@ namespace Resto.Front.Api
     /// <summary>The receipt printer of the point of sale.</summary>
     public interface IReceiptPrinter
     {
-        /// <summary>Prints the lines of a slip.</summary>
-        void Print(IEnumerable<string> lines);
     }
 
     /// <summary>Data a payment carries between the front and its processor.</summary>

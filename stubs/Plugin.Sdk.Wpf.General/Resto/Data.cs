@@ -206,7 +206,6 @@ namespace Resto.Front.Api.Data.Payments
     /// <summary>Additional data of a write-off payment.</summary>
     public class WriteoffPaymentItemAdditionalData : PaymentItemAdditionalData
     {
-        public string Reason { get; set; }
     }
 }
 
@@ -339,15 +338,13 @@ namespace Resto.Front.Api.Exceptions
     /// <summary>A payment processor refused the payment action.</summary>
     public class PaymentActionFailedException : Exception
     {
-        public PaymentActionFailedException(string message, bool canRetry = true) : base(message) => CanRetry = canRetry;
-        public bool CanRetry { get; }
+        public PaymentActionFailedException(string message, bool canRetry = true) : base(message) { }
     }
 
     /// <summary>A payment processor cancelled the payment action.</summary>
     public class PaymentActionCancelledException : Exception
     {
-        public PaymentActionCancelledException(string message, bool canRetry = true) : base(message) => CanRetry = canRetry;
-        public bool CanRetry { get; }
+        public PaymentActionCancelledException(string message, bool canRetry = true) : base(message) { }
     }
 
     /// <summary>The entity does not exist.</summary>

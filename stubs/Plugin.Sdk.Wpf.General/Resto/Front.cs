@@ -61,8 +61,6 @@ namespace Resto.Front.Host
         public List<DiscountType> DiscountTypes { get; } = new();
         /// <summary>Order open in the editor, or null.</summary>
         public Order CurrentOrder { get; set; }
-        /// <summary>Screen shown now.</summary>
-        public IScreen CurrentScreen { get; private set; }
 
         /// <summary>Writes a line of what the front shows.</summary>
         public void Show(string line) => Output(line);
@@ -112,7 +110,6 @@ namespace Resto.Front.Host
         /// <summary>Shows a screen.</summary>
         public void ShowScreen(IScreen screen)
         {
-            CurrentScreen = screen;
             _screenChanged.OnNext(screen);
         }
 
@@ -181,9 +178,9 @@ namespace Resto.Front.Host
             var processor = GetProcessor(GetPaymentSystemKey(item.Type));
             var context = new PaymentDataContext(item);
             if (item.Status == PaymentStatus.Processed)
-                processor?.EmergencyCancelPayment(item.Sum, o.Id, item.Type.Id, item.TransactionId, PointOfSale, Cashier, Printer, ViewManager, context);
+                processor?.EmergencyCancelPayment(item.Sum, o.Id, item.Type.Id, item.TransactionId, PointOfSale, Cashier, null, ViewManager, context);
             else
-                processor?.OnPaymentDeleting(o, item, Cashier, this, Printer, ViewManager, context);
+                processor?.OnPaymentDeleting(o, item, Cashier, this, null, ViewManager, context);
             o.PaymentList.Remove(item);
             Changed(o);
         }
@@ -231,7 +228,7 @@ namespace Resto.Front.Host
 
         private void Process(Order order, PaymentItem payment)
         {
-            GetProcessor(GetPaymentSystemKey(payment.Type))?.Pay(payment.Sum, order, payment, payment.TransactionId, PointOfSale, Cashier, this, Printer, ViewManager, new PaymentDataContext(payment));
+            GetProcessor(GetPaymentSystemKey(payment.Type))?.Pay(payment.Sum, order, payment, payment.TransactionId, PointOfSale, Cashier, this, null, ViewManager, new PaymentDataContext(payment));
             payment.Status = PaymentStatus.Processed;
             Changed(order);
         }
@@ -244,7 +241,7 @@ namespace Resto.Front.Host
         {
             foreach (var payment in order.PaymentList.Where(p => p.Status == PaymentStatus.Processed))
             {
-                GetProcessor(GetPaymentSystemKey(payment.Type))?.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, payment.TransactionId, PointOfSale, Cashier, Printer, ViewManager, new PaymentDataContext(payment));
+                GetProcessor(GetPaymentSystemKey(payment.Type))?.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, payment.TransactionId, PointOfSale, Cashier, null, ViewManager, new PaymentDataContext(payment));
                 payment.Status = PaymentStatus.Cancelled;
             }
             Show($"[order] заказ {order.Number} возвращён");
@@ -327,8 +324,6 @@ namespace Resto.Front.Host
 
         #endregion
 
-        internal IReceiptPrinter Printer => new ReceiptPrinter(this);
-
         internal Order Resolve(IOrder order) =>
             (Order)TryGetOrderById(order?.Id ?? Guid.Empty) ?? throw new EntityNotFoundException($"Заказ {order?.Id} не найден");
 
@@ -409,9 +404,9 @@ namespace Resto.Front.Host
             {
                 var o = _front.Resolve(order);
                 var processor = _front.GetProcessor(_front.GetPaymentSystemKey(paymentType));
-                processor?.CollectData(o.Id, paymentType.Id, _front.Cashier, _front.Printer, _front.ViewManager, new PaymentDataContext(item));
+                processor?.CollectData(o.Id, paymentType.Id, _front.Cashier, null, _front.ViewManager, new PaymentDataContext(item));
                 o.PaymentList.Add(item);
-                processor?.OnPaymentAdded(o, item, _front.Cashier, _front, _front.Printer, _front.ViewManager, new PaymentDataContext(item));
+                processor?.OnPaymentAdded(o, item, _front.Cashier, _front, null, _front.ViewManager, new PaymentDataContext(item));
                 return o;
             });
             return item;
@@ -522,18 +517,5 @@ namespace Resto.Front.Host
         public PaymentDataContext(PaymentItem item) => _item = item;
 
         public string GetCustomData() => (_item?.AdditionalData as ExternalPaymentItemAdditionalData)?.CustomData;
-    }
-
-    /// <summary>Prints slips to the front's output.</summary>
-    public class ReceiptPrinter : IReceiptPrinter
-    {
-        private readonly Front _front;
-
-        public ReceiptPrinter(Front front) => _front = front;
-
-        public void Print(IEnumerable<string> lines)
-        {
-            foreach (var line in lines) _front.Show($"[print] {line}");
-        }
     }
 }

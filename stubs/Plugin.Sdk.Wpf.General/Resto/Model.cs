@@ -208,9 +208,6 @@ namespace Resto.Front.Host
         public string OriginName { get; set; }
         public Guid LastChangedTerminalId { get; set; }
 
-        /// <summary>Sum of the items that are not deleted, with their modifiers, before discounts.</summary>
-        public decimal FullSum => ResultSum + Discounts.Sum(d => d.DiscountSum);
-
         /// <summary>Items less discounts.</summary>
         public decimal ResultSum => ItemList.Where(i => !i.Deleted).Sum(ItemSum);
 

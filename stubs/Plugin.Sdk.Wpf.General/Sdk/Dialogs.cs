@@ -25,8 +25,5 @@ namespace Plugin.Sdk.Wpf.Services
         private readonly Subject<string> _barcodeScanned = new();
 
         public IObservable<string> BarcodeScanned => _barcodeScanned.AsObservable();
-
-        /// <summary>A scan made while a plugin dialog is open.</summary>
-        public void Scan(string value) => _barcodeScanned.OnNext(value);
     }
 }

@@ -10,10 +10,6 @@ namespace Clients.SailPlay.ResponceContent
     /// </summary>
     public class PurchaseResponceContent : BaseSailPlayResponceContent
     {
-        /// <summary>Покупка; null при ошибке.</summary>
-        [JsonProperty("purchase", NullValueHandling = NullValueHandling.Ignore)]
-        public PurchaseInfo Purchase { get; set; }
-
         /// <summary>Корзина покупки; null при ошибке.</summary>
         [JsonProperty("cart", NullValueHandling = NullValueHandling.Ignore)]
         public CartData Cart { get; set; }

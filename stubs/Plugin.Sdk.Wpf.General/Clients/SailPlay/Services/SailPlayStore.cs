@@ -285,6 +285,12 @@ namespace Clients.SailPlay.Services
             }
         }
 
+        /// <summary>Запись покупки по номеру заказа; null, если её нет.</summary>
+        public static SailPlayPurchase FindPurchase(string orderNum)
+        {
+            lock (Sync) return Purchases.FirstOrDefault(x => x.OrderNum == orderNum);
+        }
+
         /// <summary>Покупка по номеру заказа вместе с корзиной.</summary>
         public static PurchaseResponceContent GetPurchase(string orderNum)
         {
@@ -402,12 +408,6 @@ namespace Clients.SailPlay.Services
         private static PurchaseResponceContent ToResponce(SailPlayPurchase purchase) => new PurchaseResponceContent
         {
             Status = ResponceStatus.Ok,
-            Purchase = new PurchaseInfo
-            {
-                Id = purchase.Id, OrderNum = purchase.OrderNum, State = purchase.State, CreatedAt = purchase.CreatedAt,
-                Price = purchase.Positions.Sum(x => x.NewPrice), PointsSpent = purchase.PointsSpent,
-                PointsEarned = purchase.PointsEarned, PromoCodes = purchase.PromoCodes.ToList()
-            },
             Cart = new CartData
             {
                 Positions = purchase.Positions.ToList(),
