@@ -74,7 +74,7 @@ namespace Plugin.Tests
         public void NomenclatureIsSentAtStartThenOnlyWhenItChanges()
         {
             using var host = new PluginHost(new { NomenclatureSyncMaxParallelism = 2 });
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => host.Lines.ToArray().Any(l => l.Contains("Выгрузка номенклатуры в SailPlay завершена")), 10000));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => host.Lines.Any(l => l.Contains("Выгрузка номенклатуры в SailPlay завершена")), 10000));
             Assert.Equal(new[] { "101", "102", "103" }, SailPlayStore.GetBasketProducts().Select(p => p.Sku));
             Assert.Equal(2, SailPlayStore.GetBasketRequests().Count(r => r.Resource.Contains("products")));
 

@@ -41,7 +41,7 @@ namespace Plugin.Tests
                 Directory.CreateDirectory(Path.Combine(Folder, "WaiterServer"));
                 File.WriteAllText(Path.Combine(Folder, "WaiterServer", "WaiterServerConfig.json"), waiterServerConfig);
             }
-            Front = new Front(line => { lock (Lines) Lines.Add(line); });
+            Front = new Front(line => { lock (_lines) _lines.Add(line); });
             Front.Products.AddRange(new[] { Product("Борщ", "101", 350), Product("Пельмени", "102", 450), Product("Морс", "103", 150) });
             Front.PaymentTypes.AddRange(new[]
             {
@@ -51,7 +51,7 @@ namespace Plugin.Tests
                 new PaymentType { Name = "Яндекс Пэй", Kind = PaymentTypeKind.External, SystemKey = "YandexPay_QuickPayment" }
             });
             Front.DiscountTypes.Add(new DiscountType { Name = "SailPlay" });
-            var logger = new LoggerConfiguration().WriteTo.Sink(new LinesSink(Lines)).CreateLogger();
+            var logger = new LoggerConfiguration().WriteTo.Sink(new LinesSink(_lines)).CreateLogger();
             Loader = new PluginLoader(Front, Path.Combine(Folder, "Configs"), logger);
             Loader.Start<Plugin.FrontPlugin>();
         }
@@ -78,7 +78,10 @@ namespace Plugin.Tests
         }
         public Front Front { get; }
         public PluginLoader Loader { get; }
-        public List<string> Lines { get; } = new List<string>();
+        private readonly List<string> _lines = new List<string>();
+
+        /// <summary>The front's output and the log so far (the menu is sent at start on another thread).</summary>
+        public List<string> Lines { get { lock (_lines) return _lines.ToList(); } }
 
         /// <summary>Log events land among the front's lines as "[log Level] message".</summary>
         private sealed class LinesSink : ILogEventSink
