@@ -166,11 +166,17 @@ namespace Plugin.Tests
 
             first.Status = OrderStatus.Closed;
             Assert.Null(purchases.SendOrder(second));
+            Assert.Null(purchases.Confirm(second));
+            var unnumbered = host.Order("103");
+            unnumbered.SetParentId(first.Id, data);
+            Assert.Null(purchases.SendOrder(unnumbered));
 
             second.Status = OrderStatus.Closed;
             Assert.Equal(ResponceStatus.Ok, purchases.SendOrder(second).Status);
             var purchase = SailPlayStore.GetPurchase(OrderNumSailPlayHelper.GetOrderNum(first.Id, 7));
             Assert.Equal(new[] { "101", "102" }, purchase.Cart.Positions.Select(p => p.Sku));
+            Assert.Equal(ResponceStatus.Ok, purchases.DeleteOrder(second).Status);
+            Assert.Null(SailPlayStore.FindPurchase(OrderNumSailPlayHelper.GetOrderNum(first.Id, 7)));
         }
 
         [Fact]

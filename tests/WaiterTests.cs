@@ -123,6 +123,8 @@ namespace Plugin.Tests
 
             File.WriteAllText(configFile, JObject.FromObject(Config(moved, false)).ToString());
             Assert.True(Eventually(() => !Answers(moved, order.Id)));
+            var waiterFile = JObject.Parse(File.ReadAllText(Path.Combine(host.Folder, "WaiterServer", "WaiterServerConfig.json")));
+            Assert.False((bool)waiterFile["Loyalty"]["ExternalLoyalty"]["Enabled"]);
         }
 
         [Fact]

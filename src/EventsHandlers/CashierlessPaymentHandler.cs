@@ -127,7 +127,7 @@ namespace Plugin.App.EventsHandlers
             if (order is null)
             {
                 RxYandexPayEvents.Publish(RxYandexPayEvents.QuickPayFailedPaymentEvents, qrData.OrderId, "PLUGIN.ORDER_NOT_FOUND");
-                _logger.Error("[Оплата без кассира] Не найден заказ для оплаты без кассира {Num}:{Id}", qrData.OrderId);
+                _logger.Error("[Оплата без кассира] Не найден заказ для оплаты без кассира {Id}", qrData.OrderId);
                 return null;
             }
             // Closed or later orders are skipped with only a log entry. No failure event is

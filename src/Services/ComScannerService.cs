@@ -252,15 +252,20 @@ public class ComScannerService : IComScannerService, IDisposable
         int dataBits = 8,
         StopBits stopBits = StopBits.One)
     {
-        // An open connection on the same port is kept even if the requested line settings differ.
-        if (_serialPort?.IsOpen == true && _serialPort.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
-            return;
-        
-        // The old subscription is disposed first so its port is closed before a new one opens.
-        // Reopening the same port name depends on this order.
-        _scannerSubscription?.Dispose();
-        _scannerSubscription = Connect(portName, bps, parity, dataBits, stopBits)
-            .Subscribe(OnScan, OnError);
+        // The connection check's lock keeps a tick's reconnect and this call from replacing the
+        // subscription at the same time.
+        lock (_connectionCheckLock)
+        {
+            // An open connection on the same port is kept even if the requested line settings differ.
+            if (_serialPort?.IsOpen == true && _serialPort.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
+                return;
+
+            // The old subscription is disposed first so its port is closed before a new one opens.
+            // Reopening the same port name depends on this order.
+            _scannerSubscription?.Dispose();
+            _scannerSubscription = Connect(portName, bps, parity, dataBits, stopBits)
+                .Subscribe(OnScan, OnError);
+        }
     }
 
     private void OnError(Exception ex)

@@ -9,7 +9,7 @@ namespace Plugin.App.Models.SailPlay
     /// IsMinAmount are stored, not computed from Amount, so whoever changes Amount must update
     /// them.
     /// </summary>
-    public class ModifyItem 
+    public class ModifyItem : ReactiveObject
     {
         /// <summary>
         /// Код модификатора

@@ -84,6 +84,12 @@ namespace Plugin.App.Services.IikoWaiter
                     _server.Restart(config.Host, config.Port);
                 }
             }
+            // With the same address the file is still rewritten, so its Enabled flag follows the
+            // setting.
+            else if (config.Enabled != _config.Enabled)
+            {
+                TryChangeIikoWaiterConfig(config);
+            }
 
             // The baseline advances even when the file write failed, so a failed address change is
             // not retried until host or port change again.

@@ -71,6 +71,9 @@ namespace Plugin.App.Services.SailPlay
                     _logger.Error(exception, "Не удалось удалить оплату сертификатом из заказа {Number}{Id}: {ErMsg}", order.Number, order.Id, exception.Message);
                     return;
                 }
+
+                // Read again, so the removed payment no longer counts as paid below.
+                order = operationService.GetOrderById(order.Id);
             }
 
             // Cap the amount to the unpaid remainder. For example, ResultSum 1000 with 700 already

@@ -134,8 +134,8 @@ namespace Plugin.App.Services.SailPlay
             }
 
             // The match ignores case and surrounding spaces. CanBeApplied is not checked here,
-            // unlike in CheckPromocode.
-            return responce.Data.Promocodes.FirstOrDefault(x => x.Number.ToUpper().Trim() == promocode.ToUpper().Trim());
+            // unlike in CheckPromocode. An answer without data or codes gives null.
+            return responce.Data?.Promocodes?.FirstOrDefault(x => x.Number.ToUpper().Trim() == promocode.ToUpper().Trim());
         }
 
         /// <inheritdoc />

@@ -69,13 +69,16 @@ public sealed class SailPlayPurchaseService : ISailPlayPurchaseService
     /// <summary>
     /// This is a two-step confirm. The purchase is first edited with state 0, then confirmed by its
     /// id. If the edit fails, the failed response data is returned, or null when there was no
-    /// response.
+    /// response. Null is also returned when no purchase can be built, as in SendOrder.
     /// </summary>
     public PurchaseResponceContent? Confirm(IOrder order)
     {
         _logger.Information("Вызвано подтверждение заказа {Num}:{Id}", order.Number, order.Id);
         
         var purchase = BuildPurchase(order, false);
+        if (purchase == null)
+            return null;
+
         var response = _purchaseClient.EditPurchase(purchase);
         if (response?.Data?.Status != ResponceStatus.Success)
         {
@@ -90,7 +93,7 @@ public sealed class SailPlayPurchaseService : ISailPlayPurchaseService
             response = _purchaseClient.ConfirmPurchase(id.ToString()!);
         }
         
-        return response.Data;
+        return response?.Data;
     }
 
     public PurchaseResponceContent? SendUnconfirmedOrder(IOrder order)
@@ -100,9 +103,11 @@ public sealed class SailPlayPurchaseService : ISailPlayPurchaseService
 
     public DeletedPurchaseResponceContent? DeleteOrder(IOrder order)
     {
-        // This id is built the same way as the Id of an ordinary (non-split) order in
-        // BuildPurchase, so delete targets the purchase that create sent.
-        var response = _purchaseClient.DeletePurchase(OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number));
+        // This id is built the same way as the Id in BuildPurchase, the split number for a split
+        // order, so delete targets the purchase that create sent.
+        var response = _purchaseClient.DeletePurchase(order.GetParentId(_externalDataService) == null
+            ? OrderNumSailPlayHelper.GetOrderNum(order.Id, order.Number)
+            : _orderService.GetSailPlayOrder(order)?.Number);
         return response?.Data;
     }
 
@@ -113,12 +118,11 @@ public sealed class SailPlayPurchaseService : ISailPlayPurchaseService
     public PurchaseResponceContent? SendOrder(IOrder order, bool confirmed = true)
     {
         var purchase = BuildPurchase(order, confirmed);
-        // User data is read before the null check because the user key goes with the create
-        // request.
-        var (checkInType, card, phone, userKeyValue) = GetUserData(order);
-
         if (purchase == null)
             return null;
+
+        // The user key goes with the create request.
+        var (checkInType, card, phone, userKeyValue) = GetUserData(order);
 
         var response = _purchaseClient.CreatePurchase(purchase, userKeyValue);
         if (response?.Data == null)

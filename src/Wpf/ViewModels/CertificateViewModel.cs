@@ -138,8 +138,8 @@ public class CertificateViewModel : ReactiveObject, IRoutableViewModel, IEnableL
     {
         var (number, cvc) = ParseCertificateFromScan(scan);
 
-        // A malformed scan is logged and still copied into the fields, where the add command's
-        // digit check turns it away.
+        // A malformed scan is logged and still copied into the fields; the add command runs only
+        // when they pass its digit check.
         if (string.IsNullOrEmpty(number) || string.IsNullOrEmpty(cvc))
         {
             _logger.Information("Некоррекный формат сертификата: {Scan}", scan);
@@ -150,6 +150,9 @@ public class CertificateViewModel : ReactiveObject, IRoutableViewModel, IEnableL
             Code = number;
             Cvc = cvc;
         });
+
+        if (!HasDigits(number, 12) || !HasDigits(cvc, 3))
+            return;
 
         // The fields are cleared after the command finishes, so the next scan starts empty.
         AddCertificateCommand.Execute().GetAwaiter().OnCompleted(() => 
