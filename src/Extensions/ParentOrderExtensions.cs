@@ -13,7 +13,7 @@ namespace Plugin.App.Extensions
 	/// </summary>
 	public static class ParentOrderExtensions
 	{
-		private const string СhildIdsKey = "ChildIds";
+		private const string ChildIdsKey = "ChildIds";
 		private const string ParentOrderIdKey = "ParentOrderId";
 		private const string ParentOrderNumberKey = "ParentOrderNumber";
 		private const string ParentProvisionalPointsKey = "ParentProvisionalPoints";
@@ -77,7 +77,7 @@ namespace Plugin.App.Extensions
 
 		public static ICollection<Guid> GetChildIds(this IOrder order, IExternalDataService safeExternalDataService)
 		{
-			var value = safeExternalDataService?.TryGetOrderExternalData(СhildIdsKey, order);
+			var value = safeExternalDataService?.TryGetOrderExternalData(ChildIdsKey, order);
 			if (string.IsNullOrWhiteSpace(value))
 				return Array.Empty<Guid>();
 
@@ -95,13 +95,13 @@ namespace Plugin.App.Extensions
 			if (childIds == null || childIds.Count == 0)
 			{
 				// remove
-				safeExternalDataService.SetOrderExternalData(СhildIdsKey, null, order);
+				safeExternalDataService.SetOrderExternalData(ChildIdsKey, null, order);
 				return;
 			}
 
 			// The default Guid format has no commas, so the split in GetChildIds recovers each id.
 			var value = string.Join(",", childIds);
-			safeExternalDataService.SetOrderExternalData(СhildIdsKey, value, order);
+			safeExternalDataService.SetOrderExternalData(ChildIdsKey, value, order);
 		}
 	}
 }

@@ -190,7 +190,7 @@ namespace Plugin.App.Services.SailPlay
         }
 
         /// <summary>
-        /// Polučit' sumu oplaty sertifikatami
+        /// Получить сумму оплаты сертификатами
         /// </summary>
         public decimal GetCertificateCount(IOrder order)
         {
@@ -201,7 +201,7 @@ namespace Plugin.App.Services.SailPlay
         }
 
         /// <summary>
-        /// Polučit' PaymentType dlâ oplaty sertifikatami
+        /// Получить PaymentType для оплаты сертификатами
         /// </summary>
         public IPaymentType GetCertificatePaymentType()
         {
@@ -241,7 +241,7 @@ namespace Plugin.App.Services.SailPlay
         }
 
         /// <summary>
-        /// Polučit' PaymentType dlâ oplaty Yandex Quick Pay
+        /// Получить PaymentType для оплаты Yandex Quick Pay
         /// </summary>
         public IPaymentType GetYandexQuickPayPaymentType()
         {
@@ -266,7 +266,7 @@ namespace Plugin.App.Services.SailPlay
         }
 
         /// <summary>
-        /// Polučit' sumu oplaty bonusami
+        /// Получить сумму оплаты бонусами
         /// </summary>
         public decimal GetPointsCount(IOrder order)
         {

@@ -374,8 +374,7 @@ namespace Plugin.App.Services.SailPlay
                     {
                         //"Bug" iikoFront при Duplicate заказа
                         order = _operationService.GetOrderById(order.Id);
-                        // The order is fetched again by id before the promocode is added to it, as
-                        // the existing comment notes.
+                        // The order is fetched again by id before the promocode is added to it.
                         _promocodeService.AddPromocode(order, promocode);
                     }
                     catch (EntityAlreadyInUseException)
