@@ -38,7 +38,7 @@ namespace Plugin.Tests
             host.Front.GoToPayment(order);
             Assert.Equal(80m, Assert.Single(order.Discounts).DiscountSum);
             Assert.Equal(720m, order.ResultSum);
-            Assert.Equal(80m, order.GetExceptedDiscount(host.Resolve<IExternalDataService>()));
+            Assert.Equal(80m, order.GetExpectedDiscount(host.Resolve<IExternalDataService>()));
 
             host.Front.ShowScreen(new OrderEditScreen(order));
             Assert.Empty(order.Discounts);

@@ -51,9 +51,9 @@ public sealed class PaymentErrorEventHandler : IEventsHandler
         if (order == null) return;
         // The tag is YA.PAY.ERROR followed by the reason code. For example, code 5 gives
         // YA.PAY.ERROR.5.
-        var maybeUsersUserData = _orderUserService.GetUserData(order);
+        var userData = _orderUserService.GetUserData(order);
         // Запишем метку в профиль Sailplay
-        if (maybeUsersUserData != null) _userService.TryAddTagsToUser(new() {$"YA.PAY.ERROR.{e.FailedReasonCode}"}, maybeUsersUserData.Phone, maybeUsersUserData.OriginUserId);
+        if (userData != null) _userService.TryAddTagsToUser(new() {$"YA.PAY.ERROR.{e.FailedReasonCode}"}, userData.Phone, userData.OriginUserId);
     }
 
     public void Dispose() => _disposable?.Dispose();

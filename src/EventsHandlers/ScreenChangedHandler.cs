@@ -185,7 +185,7 @@ namespace Plugin.App.EventsHandlers
         /// <summary>
         /// Callback for TryEditCurrentOrder. The view manager it receives is not used.
         /// </summary>
-        private void OnOpenOrderEditScreen((IOrder order, IOperationService operationService, IViewManager vieManager) args) =>
+        private void OnOpenOrderEditScreen((IOrder order, IOperationService operationService, IViewManager viewManager) args) =>
             _orderDiscountService.DeleteDiscount(args.order, args.operationService);
 
         // В заказ доставки нельзя применить программу лояльности
@@ -206,7 +206,7 @@ namespace Plugin.App.EventsHandlers
         /// </summary>
         private void OnNavigatingToPaymentScreen((IOrder order, IPointOfSale, IOperationService operationService,
             IViewManager viewManager,
-            INavigatingToPaymentScreenOperationContext oprenerationContext) arg)
+            INavigatingToPaymentScreenOperationContext context) arg)
         {
             try
             {

@@ -18,7 +18,7 @@ namespace Plugin.App.Extensions
 	{
 		private const string CheckinTypeKey = "CheckinType";
 		private const string TimeoutKey = "SailPlayTimeout";
-		private const string ExceptedDiscountKey = "ExceptedDiscount";
+		private const string ExpectedDiscountKey = "ExceptedDiscount";
 		private const string CheckInByHandKey = "CheckInByHand";
 
 		/// <summary>
@@ -52,21 +52,21 @@ namespace Plugin.App.Extensions
 		/// <summary>
 		/// Скидка, которую ожидалось применить к заказу по расчёту SailPlay
 		/// </summary>
-		public static decimal? GetExceptedDiscount(this IOrder order, IExternalDataService externalDataService) =>
-			decimal.TryParse(externalDataService?.TryGetOrderExternalData(ExceptedDiscountKey, order), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+		public static decimal? GetExpectedDiscount(this IOrder order, IExternalDataService externalDataService) =>
+			decimal.TryParse(externalDataService?.TryGetOrderExternalData(ExpectedDiscountKey, order), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
 				? value
 				: null;
 
-		public static void SetExceptedDiscount(this IOrder order, decimal discount, IExternalDataService externalDataService) =>
-			externalDataService.SetOrderExternalData(ExceptedDiscountKey, discount.ToString(CultureInfo.InvariantCulture), order);
+		public static void SetExpectedDiscount(this IOrder order, decimal discount, IExternalDataService externalDataService) =>
+			externalDataService.SetOrderExternalData(ExpectedDiscountKey, discount.ToString(CultureInfo.InvariantCulture), order);
 
 		/// <summary>
 		/// Отличается ли применённая к заказу скидка от ожидаемой; null, если ожидаемой скидки нет.
 		/// </summary>
-		public static bool? GetExceptedDiscountMissingAttribute(this IOrder order, IOrderDiscountService discountService, IExternalDataService externalDataService)
+		public static bool? GetExpectedDiscountMissingAttribute(this IOrder order, IOrderDiscountService discountService, IExternalDataService externalDataService)
 		{
-			var excepted = order.GetExceptedDiscount(externalDataService);
-			return excepted.HasValue ? discountService.GetOrderDiscount(order) != excepted.Value : null;
+			var expected = order.GetExpectedDiscount(externalDataService);
+			return expected.HasValue ? discountService.GetOrderDiscount(order) != expected.Value : null;
 		}
 
 		/// <summary>

@@ -56,7 +56,7 @@ public class ToppenCheckinService : IDisposable, IToppenCheckinService
         try
         {
             _logger.Information("[ToppenCheckin] Получаем QuickCheckin пэйлоад по ключу из топпена: {Barcode}", tuple.ScanValue);
-            var value = GetQuickChekcinValueFromPayload(tuple.ScanValue);
+            var value = GetQuickCheckinValueFromPayload(tuple.ScanValue);
             
             if (!string.IsNullOrEmpty(value))
             {
@@ -93,7 +93,7 @@ public class ToppenCheckinService : IDisposable, IToppenCheckinService
         try
         {
             _logger.Information("[ToppenCheckin] Получаем QuickCheckin пэйлоад по ключу из топпена: {Barcode}", scanValue);
-            var value = GetQuickChekcinValueFromPayload(scanValue);
+            var value = GetQuickCheckinValueFromPayload(scanValue);
             
             if (!string.IsNullOrEmpty(value))
             {
@@ -115,7 +115,7 @@ public class ToppenCheckinService : IDisposable, IToppenCheckinService
     /// <summary>
     /// Возвращает значение QuickCheckin из пэйлоада
     /// </summary>
-    private string? GetQuickChekcinValueFromPayload(string key)
+    private string? GetQuickCheckinValueFromPayload(string key)
     {
         // Task.Run keeps the async call off the caller's synchronization context, so blocking on
         // GetResult from the UI thread does not deadlock.

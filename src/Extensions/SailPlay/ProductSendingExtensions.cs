@@ -44,7 +44,7 @@ namespace Plugin.App.Extensions.SailPlay
         /// Keeps only products included in at least one menu section of the host terminal group, in
         /// the order GetAllProducts returns them. A product with a null section list is dropped.
         /// </summary>
-        public static IReadOnlyList<IProduct> GetProductsByHostRestraunt(this IOperationService operationService)
+        public static IReadOnlyList<IProduct> GetProductsByHostRestaurant(this IOperationService operationService)
         {
             var hostTerminalsGroup = operationService.GetHostTerminalsGroup();
             // A set, so that each product's sections are looked up in constant time.
@@ -96,16 +96,16 @@ namespace Plugin.App.Extensions.SailPlay
         }
 
         private static bool FilterProductGroupsBySections(IProductGroup productGroup,
-            IReadOnlyList<IRestaurantSection> sections, IOperationService _operationService)
+            IReadOnlyList<IRestaurantSection> sections, IOperationService operationService)
         {
             // A null child-product list or a null section list counts as no match.
             bool hasChildProducts =
-                (_operationService.GetProductGroupById(productGroup.Id).TryGetChildProducts()?.Any(p =>
-                    _operationService.GetIncludedInMenuSectionsByProduct(p)?.Intersect(sections)?.Any() == true) ?? false);
+                (operationService.GetProductGroupById(productGroup.Id).TryGetChildProducts()?.Any(p =>
+                    operationService.GetIncludedInMenuSectionsByProduct(p)?.Intersect(sections)?.Any() == true) ?? false);
 
             var filtered = productGroup
                 .GetChildGroups()
-                .Where(x => FilterProductGroupsBySections(x, sections, _operationService))
+                .Where(x => FilterProductGroupsBySections(x, sections, operationService))
                 .ToList();
 
             return hasChildProducts || filtered.Any();

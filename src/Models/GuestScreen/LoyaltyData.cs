@@ -85,7 +85,7 @@ namespace Plugin.App.Models.GuestScreen
         /// Ожидаемая скидка.
         /// </summary>
         [JsonProperty("exceptedDiscount")]
-        public decimal ExceptedDiscount { get; set; }
+        public decimal ExpectedDiscount { get; set; }
 
         /// <summary>
         /// Список ID продуктов которые не влияют на подборки.

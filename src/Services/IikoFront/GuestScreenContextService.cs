@@ -91,7 +91,7 @@ public sealed class GuestScreenContextService : IGuestScreenContextService, IDis
                 LoyaltyEnabled = !config.PluginDisabled,
                 BonusSpendEnabled = config.IsBonusesUse && hasGuest,
                 BonusEarnEnabled = hasGuest && order.IsUseOrder(config),
-                ExceptedDiscount = order.GetExceptedDiscount(_externalDataService) ?? 0,
+                ExpectedDiscount = order.GetExpectedDiscount(_externalDataService) ?? 0,
                 IgnoredProductsIds = new List<Guid>()
             };
 

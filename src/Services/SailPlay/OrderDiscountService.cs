@@ -55,7 +55,7 @@ namespace Plugin.App.Services.SailPlay
             order = operationService.GetOrderById(order.Id);
 
             var sums = GetDiscountSums(order, cartData);
-            order.SetExceptedDiscount(GetSailPlayDiscount(order, cartData), _externalDataService);
+            order.SetExpectedDiscount(GetSailPlayDiscount(order, cartData), _externalDataService);
 
             var applied = GetAppliedSailPlayDiscount(order);
             var current = applied?.DiscountSumByOrderItemId ?? new Dictionary<Guid, decimal>();

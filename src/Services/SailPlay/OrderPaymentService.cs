@@ -52,10 +52,10 @@ namespace Plugin.App.Services.SailPlay
             // instead of stacking. If removal fails, the method returns without adding anything.
             if (GetCertificateCount(order) > 0)
             {
-                var pointsType = GetCertificatePaymentType();
+                var certificateType = GetCertificatePaymentType();
                 // First cannot throw here: a positive count means at least one payment of this
                 // type exists.
-                var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
+                var payment = order.Payments.First(item => item.Type.Id == certificateType.Id);
                 try
                 {
                     // The removal is retried up to 3 times via RetryIfEntityModified.

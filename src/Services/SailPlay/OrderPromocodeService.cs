@@ -57,11 +57,11 @@ namespace Plugin.App.Services.SailPlay
         /// <returns></returns>
         public string GetLastPromocode(IOrder order)
         {
-            var promoSum = GetPromocodes(order);
+            var promocodes = GetPromocodes(order);
 
             // GetPromocodes never returns null. With no stored codes the result is LastOrDefault
             // of an empty list, which is null, not an empty string.
-            return promoSum != null ? promoSum.LastOrDefault() : string.Empty;
+            return promocodes != null ? promocodes.LastOrDefault() : string.Empty;
         }
 
         /// <inheritdoc />
@@ -168,9 +168,9 @@ namespace Plugin.App.Services.SailPlay
                         .Select(x => string.Join(",", $"Number: {x.Number}", $"CanBeApplied: {x.CanBeApplied}")));
                     // The match ignores case but not surrounding spaces, and the code must be
                     // applicable.
-                    var promocodes = responceContent.Promocodes
+                    var applicablePromocode = responceContent.Promocodes
                         .FirstOrDefault(item => item.Number.Equals(promocode, StringComparison.OrdinalIgnoreCase) && item.CanBeApplied);
-                    if (promocodes is not null)
+                    if (applicablePromocode is not null)
                     {
                         _logger.Information("Промокод {Promo} найден и доступен для применения", promocode);
                         return PromocodeStatus.Ok;

@@ -135,7 +135,7 @@ namespace Plugin.App.Services.SailPlay
                 // stored on the first order only.
                 attributes.ExpectedDiscountMissing =
                     orders.Sum(o => _discountService.GetOrderDiscount(o)) !=
-                    orders.FirstOrDefault()?.GetExceptedDiscount(_externalDataService);
+                    orders.FirstOrDefault()?.GetExpectedDiscount(_externalDataService);
                 attributes.ExternalDiscount = externalDiscount == 0 ? null : externalDiscount;
                 attributes.ExternalDiscountPayment =
                     externalDiscountPayment == 0 ? null : externalDiscountPayment;
@@ -176,7 +176,7 @@ namespace Plugin.App.Services.SailPlay
                     CheckInByHand = this.GetCheckInByHand(order),
                     Timeout = order.GetTimeoutAttribute(_externalDataService),
                     ExpectedDiscountMissing =
-                        order.GetExceptedDiscountMissingAttribute(_discountService, _externalDataService),
+                        order.GetExpectedDiscountMissingAttribute(_discountService, _externalDataService),
                     PaymentType = GetPaymentType(order),
                     ReadyToYA = GetUseYPay(order)
                 };
@@ -206,7 +206,7 @@ namespace Plugin.App.Services.SailPlay
                     CheckInByHand = this.GetCheckInByHand(order),
                     Timeout = order.GetTimeoutAttribute(_externalDataService),
                     ExpectedDiscountMissing =
-                        order.GetExceptedDiscountMissingAttribute(_discountService, _externalDataService),
+                        order.GetExpectedDiscountMissingAttribute(_discountService, _externalDataService),
                     PaymentType = GetPaymentType(order),
                     ReadyToYA = GetUseYPay(order)
                 };

@@ -112,7 +112,7 @@ namespace Plugin.App.Services.SailPlay
                 ParentSku = parentSkuByGroupId.TryGetValue(group.Id, out var parentSku) ? parentSku : null
             }).ToList();
 
-            var products = _operationService.GetProductsByHostRestraunt().Select(product => new BasketProduct
+            var products = _operationService.GetProductsByHostRestaurant().Select(product => new BasketProduct
             {
                 Sku = product.GetSailPlayProductSku(settings.SendingById),
                 Name = product.GetSailPlayProductName(settings),

@@ -187,9 +187,9 @@ namespace Plugin.App.Wpf.Controls
             // Overflow 20 px would take 0.48 s, so it is raised to the 1.2 s minimum.
             var scrollSeconds = Math.Max(NameMarqueeMinScrollSeconds, overflow / NameMarqueePixelsPerSecond);
             var pause = NameMarqueePauseSeconds;
-            var reverseStart = pause + scrollSeconds;
-            var pauseBottomStart = reverseStart + pause;
-            var totalSeconds = pauseBottomStart + scrollSeconds;
+            var scrollEnd = pause + scrollSeconds;
+            var scrollBackStart = scrollEnd + pause;
+            var totalSeconds = scrollBackStart + scrollSeconds;
 
             var animation = new DoubleAnimationUsingKeyFrames
             {
@@ -200,8 +200,8 @@ namespace Plugin.App.Wpf.Controls
             // slides back, and this repeats forever.
             animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
             animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(pause))));
-            animation.KeyFrames.Add(new LinearDoubleKeyFrame(-overflow, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(reverseStart))));
-            animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(-overflow, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(pauseBottomStart))));
+            animation.KeyFrames.Add(new LinearDoubleKeyFrame(-overflow, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(scrollEnd))));
+            animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(-overflow, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(scrollBackStart))));
             animation.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(totalSeconds))));
 
             Storyboard.SetTarget(animation, ProductNameTextBlock);

@@ -156,7 +156,7 @@ namespace Plugin.App.Wpf.Views.Loyalty
 				this.OneWayBind(
 						ViewModel,
 						x => x.WindowVisible,
-						x => x.LoaltyUserControl.Visibility,
+						x => x.LoyaltyUserControl.Visibility,
 						x => x ? Visibility.Visible : Visibility.Hidden)
 					.DisposeWith(d);
 				
