@@ -221,7 +221,7 @@ namespace Plugin.App.EventsHandlers
                     {
                         case IDeliveryOrder dOrder:
                             // Delivery orders get loyalty applied directly and never see a dialog.
-                            _deliveryOrderCheckinService.TryApplyLoyaltyToDelivery(dOrder as IDeliveryOrder,
+                            _deliveryOrderCheckinService.TryApplyLoyaltyToDelivery(dOrder,
                                 arg.operationService);
                             _logger.Information("Для заказа доставки {Num}:{Id} отработало событие перехода на экран оплаты",
                                 arg.order.Number, arg.order.Id);

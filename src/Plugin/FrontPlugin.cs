@@ -183,8 +183,7 @@ namespace Plugin
                 return (orderId, scanValue, operationService) =>
                 {
                     // Resolved on each call from the captured scope.
-                    var valService = scope.Resolve<IValidateService>();
-                    return valService.QuickCheckin(scanValue);
+                    return scope.Resolve<IValidateService>().QuickCheckin(scanValue);
                 };
             }).SingleInstance();
         }

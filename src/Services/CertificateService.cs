@@ -129,7 +129,7 @@ namespace Plugin.App.Services
                     // call is cached for the full five minutes.
                     entry.AbsoluteExpirationRelativeToNow = searchCertificates != null
                         ? _cacheExpiration
-                        : IntExtension.Milliseconds(10);
+                        : 10.Milliseconds();
 
                     return searchCertificates;
                 });
@@ -240,7 +240,7 @@ namespace Plugin.App.Services
                     var certificate = SearchCertificate(code, cvc);
                     entry.AbsoluteExpirationRelativeToNow = certificate != null
                         ? _cacheExpiration
-                        : IntExtension.Milliseconds(10);
+                        : 10.Milliseconds();
 
                     return certificate;
                 });

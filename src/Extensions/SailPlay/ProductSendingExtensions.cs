@@ -87,12 +87,10 @@ namespace Plugin.App.Extensions.SailPlay
             var hostTerminalGroup = operationService.GetHostTerminalsGroup();
             var sections = operationService.GetTerminalsGroupRestaurantSections(hostTerminalGroup);
 
-            var list = operationService
+            return operationService
                 .GetProductGroups()
                 .Where(x => FilterProductGroupsBySections(x, sections, operationService))
                 .ToList();
-
-            return list;
         }
 
         private static bool FilterProductGroupsBySections(IProductGroup productGroup,

@@ -142,7 +142,7 @@ namespace Plugin.App.Services.SailPlay
                 attributes.NotDiscount = orders.Sum(o => _discountService.GetOrderDiscount(o)) == 0;
                 // Max over nullable values ignores nulls and returns null only when no child has a
                 // close time.
-                attributes.CloseDateTime = orders.Max(o => (DateTime?) o.CloseTime);
+                attributes.CloseDateTime = orders.Max(o => o.CloseTime);
             }
 
             return attributes;
@@ -411,7 +411,7 @@ namespace Plugin.App.Services.SailPlay
                 }
             }
 
-            return discountPayment == 0 ? null : (decimal?) discountPayment;
+            return discountPayment == 0 ? null : discountPayment;
         }
 
         private decimal? GetExternalDiscount(IOrder order)

@@ -61,9 +61,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			try
 			{
 				var userData = _orderUserService.GetUserData(_order);
-				var ordersHistory = _sailPlayUserService.GetPointsHistory(userData);
-
-				return ordersHistory;
+				return _sailPlayUserService.GetPointsHistory(userData);
 			}
 			catch (Exception ex)
 			{
